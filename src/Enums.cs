@@ -13,6 +13,7 @@ public enum BugDropResult
 public enum BugFileKind
 {
     Refused = 0,
+    Other = Refused,
     Picture = 1,
     PictureUnverified = 2,
     Svg = 3,
@@ -24,7 +25,11 @@ public enum HealthState
     Ok = 0,
     Issue = 1,
     Broken = 2,
-    Unknown = 3
+    Unknown = 3,
+    BlockedByUser = 4,
+    Healthy = Ok,
+    Degraded = Issue,
+    Error = Broken
 }
 
 public enum NasNameState

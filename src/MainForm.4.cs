@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using AppUpdater.UI;
-using AppUpdater.Update;
 
 namespace AppUpdater;
 
@@ -12,6 +10,10 @@ namespace AppUpdater;
 /// </summary>
 public sealed partial class MainForm : Form
 {
+    /// <summary>Where the releases root came from. LocalDev comes first: an unresolved root
+    /// reports it, and code tests it as the default value.</summary>
+    internal enum RootKind { LocalDev, PerMachineRelease, GitHubMirror, SharedNasMirror }
+
     /// <summary>
     /// Headless boot check. It returns 0 when there is nothing to do or the reinstall succeeded,
     /// and 1 when no root was found, the statuses failed to load, or any app failed to reinstall.

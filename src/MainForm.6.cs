@@ -11,7 +11,6 @@ namespace AppUpdater;
 /// </summary>
 public sealed partial class MainForm : Form
 {
-    private readonly ListView _lvApps;
 
     private static readonly TimeSpan SyncCooldown = TimeSpan.FromMinutes(15);
     private static readonly TimeSpan SupportReportCooldown = TimeSpan.FromMinutes(5);

@@ -8,8 +8,6 @@ using System.Text.Json;
 // the home network. Reports its state to the service health table and can
 // bring it up.
 
-public enum TailscaleState { NotInstalled, Stopped, NeedsLogin, Running, Unknown }
-
     public static class TailscaleService
             {
                 // Known install locations. We deliberately don't search PATH: an unexpected

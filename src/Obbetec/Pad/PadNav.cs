@@ -2,19 +2,14 @@ using System.Runtime.InteropServices;
 
 namespace Obbetec.Pad;
 
-/// <summary>Pad Mode. ON: the pad drives every window.
-/// AUTO: the pad takes over when used and hands back on keyboard/mouse input.
-/// OFF: the pad is ignored.</summary>
-public enum PadMode { Auto, On, Off }
-
 /// <summary>A control that handles pad input itself.</summary>
 public interface IPadNavigable
 {
     bool PadMove(int dx, int dy);
     void PadActivate();
     /// <summary>Optional Y: performs the control's secondary action.
-    /// Default does nothing.</summary>
-    void PadAlt() { }
+    /// A control without one leaves it empty.</summary>
+    void PadAlt();
 }
 
 /// <summary>Xbox-style controller navigation for WinForms windows: the d-pad or

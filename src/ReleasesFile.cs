@@ -1,0 +1,7 @@
+namespace AppUpdater;
+
+/// <summary>&lt;releasesDir&gt;/releases.json: {"releases":[...]}.</summary>
+public sealed class ReleasesFile
+{
+    public List<ReleaseEntry> Releases { get; set; } = new();
+}
