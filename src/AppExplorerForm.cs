@@ -42,13 +42,13 @@ public sealed class AppExplorerForm : Form
 
         var btnTickets = new Button { Text = Localization.T("BugReports") };
         Theme.Secondary(btnTickets, 110);
-        btnTickets.Click += (_, _) => { using var f = new BugReportsForm(RemoteReleasesService.NasReleasesRoot); f.ShowDialog(this); };
+        btnTickets.Click += (_, _) => { using var f = new BugReportsForm(MainForm.ReleasesRootOverride ?? RemoteReleasesService.NasReleasesRoot); f.ShowDialog(this); };
 
         var btnMachineManager = new Button { Text = Localization.T("MmHeading") };
         Theme.Secondary(btnMachineManager, 130);
         btnMachineManager.Click += async (_, _) =>
         {
-            var nasRoot = RemoteReleasesService.NasReleasesRoot;
+            var nasRoot = MainForm.ReleasesRootOverride ?? RemoteReleasesService.NasReleasesRoot;
             // Disabled while the statuses load so a second click cannot start another load.
             btnMachineManager.Enabled = false;
             UseWaitCursor = true;

@@ -114,7 +114,7 @@ public static class AppExplorerService
         }
     }
 
-    private static string? ReadVersion(string exePath)
+    internal static string? ReadVersion(string exePath)
     {
         // Any failure to read the version gives null, which the list shows as "-".
         try { return FileVersionInfo.GetVersionInfo(exePath).FileVersion; }

@@ -18,7 +18,7 @@ public static class AppLogCollector
 {
     // Only the last 256 KB of each log is sent; a longer log is cut at the
     // first full line.
-    private const int TailBytes = 256 * 1024;
+    internal const int TailBytes = 256 * 1024;
     internal const int WarnAfterDays = 3;                  // the "report after"
 
     // The Logs folder beside the releases folder on the NAS.
@@ -356,7 +356,7 @@ public static class AppLogCollector
     }
 
     // The last TailBytes of the file, read while the app may still be writing it.
-    private static string ReadTail(string path)
+    internal static string ReadTail(string path)
     {
         // Write and Delete sharing let the owning app keep appending to or rotating the log while
         // it is read.

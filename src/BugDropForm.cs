@@ -199,7 +199,7 @@ public sealed class BugDropForm : Form
         BugDropOutcome outcome = await Task.Run(() => _moreId == null
             ? BugDropService.SubmitEx(_nasRoot, app, text, files)
             : BugDropService.AddMore(_nasRoot, _moreId, text, files));
-        if (!UiGuard.Alive(this)) return outcome;
+        if (IsDisposed) return outcome;
         _send.Enabled = true;
         string head = outcome.Result switch
         {

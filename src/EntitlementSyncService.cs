@@ -87,7 +87,7 @@ public static class EntitlementSyncService
     /// (a typo permanently retries nothing). The feed ids come from the caller.
     /// UnknownIds is pure (testable).
     /// </summary>
-    internal static void ReportListState(IReadOnlySet<string>? allowed,
+    internal static void ReportListState(ISet<string>? allowed,
         IEnumerable<string> feedIds, IReadOnlyList<string> installIds)
     {
         var unknown = UnknownIds(allowed, feedIds);
@@ -106,7 +106,7 @@ public static class EntitlementSyncService
     }
 
     /// <summary>listed ∖ feed, ordered by id; empty when unrestricted.</summary>
-    internal static List<string> UnknownIds(IReadOnlySet<string>? allowed, IEnumerable<string> feedIds)
+    internal static List<string> UnknownIds(ISet<string>? allowed, IEnumerable<string> feedIds)
     {
         if (allowed is null) return new();
         var feed = new HashSet<string>(feedIds, StringComparer.OrdinalIgnoreCase);
@@ -194,7 +194,7 @@ public static class EntitlementSyncService
     /// removals, the mass-removal brake, and the skips with their reasons.
     /// <paramref name="listUnknown"/>: installs suppressed and the skip recorded.</summary>
     public static Decision Decide(IEnumerable<AppFacts> apps,
-        IReadOnlySet<string>? allowed, IReadOnlySet<string> hidden, bool isPublisher,
+        ISet<string>? allowed, ISet<string> hidden, bool isPublisher,
         bool listUnknown = false)
     {
         bool IsAllowed(string id) => allowed is null || allowed.Contains(id);

@@ -149,7 +149,7 @@ public sealed class MachineManagerForm : Form
         var lblV = new Label { Text = Localization.T("MmPinTo"), AutoSize = true, Left = Theme.Px(12), Top = Theme.Px(44) };
         _cmbVersion = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Left = Theme.Px(12), Top = Theme.Px(66), Width = int296 };
         _lblCurrentPin = new Label { Text = "", AutoSize = false, AutoEllipsis = true, Left = Theme.Px(12), Top = Theme.Px(98), Width = int296, Height = Theme.Px(20), ForeColor = Theme.TextDim, Font = Theme.Ui(8.5f) };
-        _btnSetPin = new Button { Text = Localization.T("") };
+        _btnSetPin = new Button { Text = Localization.T("MmPinBtn") };
         Theme.Primary(_btnSetPin, int296);
         _btnSetPin.AutoSize = false; _btnSetPin.SetBounds(Theme.Px(12), Theme.Px(126), int296, Theme.Px(34));
         _btnSetPin.Click += (_, _) => SetPin();
@@ -166,7 +166,7 @@ public sealed class MachineManagerForm : Form
         _btnInstall = new Button { Text = Localization.T("MmInstallBtn") };
         Theme.Primary(_btnInstall, 180);
         _btnInstall.Click += async (_, _) => await InstallTickedAsync();
-        _btnSave = new Button { Text = Localization.T("") };
+        _btnSave = new Button { Text = Localization.T("MmSaveBtn") };
         Theme.Secondary(_btnSave, 150);
         _btnSave.Margin = new Padding(0);
         _btnSave.Click += (_, _) => SaveEntitlements();

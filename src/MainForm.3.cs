@@ -206,7 +206,7 @@ public sealed partial class MainForm : Form
         if (repairedIcons.Count > 0)
             _lblStatus.Text += $"  |  {string.Format(Localization.T("RestoredIconsStatus"), repairedIcons.Count, string.Join(", ", repairedIcons))}";
 
-        await TryAutoSelfUpdateAsync(forceCheck: false, false);
+        await TryAutoSelfUpdateAsync(install: false, announceNothing: false);
 
         // The GitHub probe can only finish after the whole list is shown, so wait for it instead
         // of writing over the last-checked timestamp afterwards.

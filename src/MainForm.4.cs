@@ -21,7 +21,7 @@ public sealed partial class MainForm : Form
     public async Task<int> RunBootCheckAsync()
     {
         await InitializeAsync(true);
-        await AwayStartup.RunAsync(headless: true);
+        await AwayStartup.RunAsync(patient: true);
         if (_releasesRoot == null)
         {
             Console.Error.WriteLine("boot-check: no releases root found, nothing to check.");
@@ -74,7 +74,7 @@ public sealed partial class MainForm : Form
             try
             {
                 string? backupWarning = UpdateService.InstallVersion(
-                    _releasesRoot, status, latest, targetVersion: null, probeIfNoDestination: false);
+                    _releasesRoot, status, latest, progress: null, probeIfNoDestination: false);
                 if (backupWarning != null) Console.WriteLine($"boot-check: {status.Entry.Name}: {backupWarning}");
                 ShortcutService.CreateDesktopShortcut(
                     status.Entry,
@@ -477,9 +477,9 @@ public sealed partial class MainForm : Form
         if (!headless && ReleasesRootOverride == null)
         {
             StartMcpKeeper();
-            FireAndLog("boot.task", () => BootTaskService.EnsureAsync());
-            FireAndLog("install.targets", () => InstallTargetsService.RefreshAsync());
-            FireAndLog("logs.collect", () => LogCollectService.CollectAsync());
+            FireAndLog("boot.task", () => Task.Run(BootTaskService.EnsureRegistered));
+            FireAndLog("install.targets", () => Task.Run(PostLaunchCheck.Run));
+            FireAndLog("logs.collect", () => AppLogCollector.CollectAsync());
         }
         (string? root, RootKind kind) = await ResolveReleasesRootAsync();
         _releasesRoot = root;
@@ -528,15 +528,15 @@ public sealed partial class MainForm : Form
         // Awaited before the notice, which lists UpdatableStatuses() from the list loaded here.
         await RefreshListAsync();
         ShowStartupNoticeIfNeeded();
-        FireAndLog("away.startup", () => AwayStartup.ApplyAutoApplyIfDueAsync());
-        FireAndLog("nasname.check", () => NasNameService.CheckAndHealAsync());
-        FireAndLog("tailscaledns.offer", () => TailscaleDnsService.OfferInstallAsync());
-        FireAndLog("dns.failsafe", () => DnsFailsafeService.RestoreIfBrokenAsync());
-        if (ReleasesRootOverride == null) FireAndLog("logs.sweep", () => Metadata.StagedDataService.RunLogsSweepAsync());
+        FireAndLog("away.startup", () => AwayStartup.RunAsync(patient: false));
+        FireAndLog("nasname.check", StartupSequenceAsync);
+        FireAndLog("tailscaledns.offer", FirstRunRepairOfferAsync);
+        FireAndLog("dns.failsafe", ReportSilenceFindingsAsync);
+        if (ReleasesRootOverride == null) FireAndLog("logs.sweep", () => LogSweepService.SweepAsync());
         FireAndLog("startup.guard", () => StartupGuard.CountAutoAsync());
-        FireAndLog("tailscaledns.watchdog", () => TailscaleDnsService.RunEnforcerOnceAsync());
+        FireAndLog("tailscaledns.watchdog", NasNameWatcherAsync);
         if (ReleasesRootOverride == null)
-            FireAndLog("entitlements.sync", () => Entitlements.SyncIfMachineListChangedAsync());
+            FireAndLog("entitlements.sync", FlushEntitlementsAsync);
     }
 
     /// <summary>
@@ -664,7 +664,7 @@ public sealed partial class MainForm : Form
 
     private void WriteSupportReportIfDue()
     {
-        if (!SupportConsent.IsEnabled() || ReleasesRootOverride != null) return;
+        if (ReleasesRootOverride != null) return;
         DateTime nowUtc = DateTime.UtcNow;
         // The timestamp moves before the write, so one report per cooldown window is attempted.
         if (nowUtc - _lastSupportReportUtc < SupportReportCooldown) return;

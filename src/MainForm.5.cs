@@ -272,7 +272,7 @@ public sealed partial class MainForm : Form
         // that isn't ready is reported rather than quietly dropped while every other update lands.
         if (self is not null)
         {
-            var plan = await PlanSelfUpdateAsync(proceedWhenBlocked: false);
+            var plan = await PlanSelfUpdateAsync();
             // Readiness is checked only when a plan exists. A null plan silently drops the
             // self-update.
             var notReady = plan is null ? null : await CheckSelfUpdateReadyAsync(plan);
@@ -404,7 +404,7 @@ public sealed partial class MainForm : Form
             // the line after the call is reached only when the update did not go through.
             progressForm.SetRestarting(self.Entry.Id);
             progressForm.MarkFinished();
-            await TryAutoSelfUpdateAsync(batch: true);
+            await TryAutoSelfUpdateAsync();
             // Genuine failure only: if we got here the update wasn't accepted.
             progressForm.SetFailed(self.Entry.Id, Localization.T("SelfUpdateNotDone"));
         }
@@ -567,7 +567,7 @@ public sealed partial class MainForm : Form
         {
             outcomes = await Task.Run(() => VerificationService.VerifyAll(releasesRoot, statuses));
             // Icon repair runs only after verification has finished.
-            repaired = await Task.Run(() => ShortcutService.RepairMissingIcons(releasesRoot, statuses, repairCorrupt: true));
+            repaired = await Task.Run(() => ShortcutService.RepairMissingIcons(releasesRoot, statuses, force: true));
         }
         finally { SetBusy(false); }
 

@@ -439,7 +439,7 @@ public sealed partial class MainForm : Form
             if (!_busy)
             {
                 var message = await Task.Run(NasNameService.DnsFailSafeTick);
-                if (message != null) BeginInvokeIfAlive(() => UiGuard.Box(this, message, Localization.T("NasNameAppTitle")));
+                if (message != null) BeginInvokeIfAlive(() => UiGuard.Box(this, message, Localization.T("NasNameTailscaleDNSTitle")));
             }
             await Task.Delay(TimeSpan.FromMinutes(2));
         }

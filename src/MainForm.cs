@@ -27,7 +27,7 @@ public sealed partial class MainForm : Form
     private readonly Label _lblStatus, _lblRoot;
     private ListFilter _filter = ListFilter.NeedUpdate;
     private TextBox _txtSearch;
-    private readonly Dictionary<ListFilter, Button> _chips;
+    private readonly Dictionary<ListFilter, Button> _chips = new();
     private Label _lblEmpty;
     private Label _lblAppName;
     private List<( AppStatus Status, long? LocalKb, long? LiveKb )>? _rows;
@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
     public static string? IdentityOverride;
     private const string SelfAppId = "appupdater";
     private ReleaseEntry? _selfPinRelease;
-    private readonly Stopwatch _openClock;
+    private readonly Stopwatch _openClock = Stopwatch.StartNew();
     private bool _hasShownNewAppNotice;
     private bool _trimmedWhileMinimized;
     private bool _mcpBusy;
@@ -221,8 +221,8 @@ public sealed partial class MainForm : Form
 
     /// Delete one app off this machine: the live program, plus (per a dialog) other installed copies and its
     /// settings/profile data. Returns true when the app is gone. <paramref name="keepInList"/> unhides the app
-    /// again so it stays in the list.
-    private async Task<bool> DeleteAppAsync(AppStatus status, bool keepInList)
+    /// again so it stays in the list. <paramref name="promptConfirm"/> false removes only the live program, without the dialog.
+    private async Task<bool> DeleteAppAsync(AppStatus status, bool keepInList = false, bool promptConfirm = true)
     {
         if (_releasesRoot is null || _busy) return false;
 
@@ -237,8 +237,9 @@ public sealed partial class MainForm : Form
         // started.
         var releasesRoot = _releasesRoot;
         var plan = await Task.Run(() => UpdateService.PlanDelete(releasesRoot, status, _allStatuses));
-        bool alsoOthers, alsoSettings;
+        bool alsoOthers = false, alsoSettings = false;
         // The choices are read out before the dialog is disposed and before the delete runs.
+        if (promptConfirm)
         using (var confirm = new DeleteConfirmForm(status.Entry.DisplayName, plan))
         {
             if (confirm.ShowDialog(this) != DialogResult.OK) return false;

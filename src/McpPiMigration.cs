@@ -9,7 +9,7 @@ namespace AppUpdater;
 // Only machines that are not the server host take part.
 public static class McpPiMigration
 {
-    internal static readonly string[] PiUrls = ["http://192.168.1.109:8000", "http://100.90.36.83:8000"];
+    internal static readonly string[] PiUrls = Environment.GetEnvironmentVariable("APPUPDATER_PI_MCP_URLS")?.Split(',') ?? ["http://192.168.1.109:8000", "http://100.90.36.83:8000"];
     private static string PreviousPath => DataDir.File("mcp-url.before-pi.txt") ?? "";
     private static string RetryPath => DataDir.File("mcp-pi-retry-after.txt") ?? "";
     private static readonly TimeSpan RetryDelay = TimeSpan.FromHours(24);
@@ -25,7 +25,7 @@ public static class McpPiMigration
     // Anything pointing at the bridge host.
     internal static bool IsBridgeUrl(string? url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var u) &&
-        u.Host.ToLowerInvariant() is "bridgebox.example" or "bridgebox.local.example" or "100.120.239.58";
+        (Environment.GetEnvironmentVariable("APPUPDATER_MCP_BRIDGE_HOSTS")?.Split(',') ?? ["bridgebox.example", "bridgebox.local.example", "100.120.239.58"]).Contains(u.Host.ToLowerInvariant());
 
     /// <summary>
     /// RetryAfterUtc blocks bridge-to-Pi moves until that time. KeepAsPrevious is written to the

@@ -37,7 +37,7 @@ public static class NasCredentialService
     }
 
     // The names the NAS is reached by; the login is saved for each of them.
-    public static readonly string[] Targets = ["nashost.example", "nashost-1.example",
+    public static readonly string[] Targets = Environment.GetEnvironmentVariable("APPUPDATER_NAS_HOSTS")?.Split(',') ?? ["nashost.example", "nashost-1.example",
         "100.81.198.103", "192.168.1.241"
     ];
 

@@ -20,7 +20,7 @@ namespace AppUpdater;
 public static class NasNameService
 {
     public const string NasName = "NorriTo";
-    public const string LanIp = "192.168.1.241";
+    public static readonly string LanIp = Environment.GetEnvironmentVariable("APPUPDATER_NAS_LAN_IP") ?? "192.168.1.241";
     /// <summary>
     /// This cap is per name looked up, not per check.
     /// </summary>
@@ -38,7 +38,7 @@ public static class NasNameService
     public static Func<bool> BusyCheck;
 
     /// <summary>The NAS's fixed Tailscale address.</summary>
-    private const string TailscaleNasIp = "100.81.198.103";
+    private static readonly string TailscaleNasIp = Environment.GetEnvironmentVariable("APPUPDATER_NAS_TAILNET_IP") ?? "100.81.198.103";
 
     /// <summary>The script's exit code when the access test failed after the switch-on and it switched itself back off.</summary>
     private const int ExitRolledBack = 3;
@@ -230,7 +230,7 @@ ipconfig /flushdns | Out-Null
         catch { return false; }
     }
 
-    private static bool TcpOpen(string host, int port)
+    internal static bool TcpOpen(string host, int port)
     {
         try
         {
@@ -243,7 +243,7 @@ ipconfig /flushdns | Out-Null
     /// <summary>Layer 1 of an answer: the NAS answers on its SMB port at the given address.</summary>
     private static bool NasPortOpen(string host) => TcpOpen(host, 445);
 
-    private static readonly string[] TailnetResolvers = { "100.90.36.83", "100.81.198.103" };
+    private static readonly string[] TailnetResolvers = Environment.GetEnvironmentVariable("APPUPDATER_TAILNET_RESOLVERS")?.Split(',') ?? ["100.90.36.83", "100.81.198.103"];
 
     /// <summary>How many of the tailnet's DNS resolvers answer on port 53, out of how many.</summary>
     internal static (int up, int total) ResolversUp()
@@ -345,7 +345,7 @@ ipconfig /flushdns | Out-Null
             if (!(DnsOnForTest?.Invoke() ?? TailscaleDnsIsOn(exe))) { _dnsFails = 0; ServiceHealth.Remove("dns.health"); ServiceHealth.Remove("dns.resolvers"); return null; } // nothing to feed back: the banner clears with the problem, never lingers
             RecordResolverHealth(ResolversUp()); // DNS itself may still work while a resolver is down: its own banner, stated even if the fail-safe stops a step later
             // Each name is capped at ResolveCap, so this step takes at most about 10 s.
-            if (CanResolve("example.com") || CanResolve("microsoft.com")) // any one answering answers it
+            if ((Environment.GetEnvironmentVariable("APPUPDATER_DNS_PROBE_NAMES")?.Split(',') ?? ["example.com", "microsoft.com"]).Any(CanResolve)) // any one answering answers it
             {
                 _dnsFails = 0;
                 ServiceHealth.Ok("dns.health", "internet names resolve with Tailscale DNS on");
@@ -355,7 +355,7 @@ ipconfig /flushdns | Out-Null
             // "there is no internet at all". Without internet, failing names prove nothing about
             // Tailscale DNS.
             var outside = InternetForTest?.Invoke()
-                ?? (TcpOpen("1.1.1.1", 443) || TcpOpen("9.9.9.9", 443));
+                ?? (Environment.GetEnvironmentVariable("APPUPDATER_INTERNET_PROBES")?.Split(',') ?? ["1.1.1.1", "9.9.9.9"]).Any(h => TcpOpen(h, 443));
             if (!outside) { _dnsFails = 0; return null; }
             // one failure can be a slow resolver: only two consecutive failures switch the setting off
             if (++_dnsFails < 2) return null;

@@ -10,7 +10,7 @@ namespace AppUpdater;
 public static class PiHoleLink
 {
     /// <summary>The host's LAN and Tailscale addresses.</summary>
-    private static readonly string[] Hosts = ["192.168.1.109", "100.90.36.83"];
+    private static readonly string[] Hosts = Environment.GetEnvironmentVariable("APPUPDATER_PIHOLE_HOSTS")?.Split(',') ?? ["192.168.1.109", "100.90.36.83"];
 
     public static async Task<string?> FindReachableHostAsync()
     {

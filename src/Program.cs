@@ -68,7 +68,7 @@ internal static class Program
             }
             // A null result with a null error means nothing was missing. A non-null error always
             // gives exit code 1, whatever the details say.
-            string? details = ShortcutService.RepairSelfIcon(out string? error, bypassCache: true);
+            string? details = ShortcutService.RepairSelfIcon(out string? error, force: true);
             Console.WriteLine(details != null ? $"icon restored: {details}" : (error != null ? $"icon NOT restored: {error}" : "icon already present"));
             Environment.ExitCode = error != null ? 1 : 0;
             return;
@@ -261,7 +261,7 @@ internal static class Program
             {
                 if (BugConsent.ShouldPromptAtStart())
                 {
-                    using BugTermsForm bugTerms = new(standalone: false, firstRun: true);
+                    using BugTermsForm bugTerms = new(readOnly: false, atStart: true);
                     bugTerms.ShowDialog();
                 }
             }
@@ -315,7 +315,7 @@ internal static class Program
             // Constructing the form installs the Windows Forms synchronization context again, so
             // it must be cleared a second time after construction, not only before.
             SynchronizationContext.SetSynchronizationContext(null);
-            form.InitializeAsync(checkForUpdates: true).GetAwaiter().GetResult();
+            form.InitializeAsync(headless: true).GetAwaiter().GetResult();
             string outcome = form.SyncNowAsync(true).GetAwaiter().GetResult();
             return SyncExitCode(outcome);
         }

@@ -29,6 +29,9 @@ public static class ReleaseSources
     public const string GitHubOwner = "Obbetec";
     public const string GitHubRepo = "app-releases";
 
+    /// <summary>GitHub's API; the setting APPUPDATER_GITHUB_API points it at a local stand-in.</summary>
+    private static string GitHubApi => Environment.GetEnvironmentVariable("APPUPDATER_GITHUB_API") ?? "https://api.github.com";
+
     /// <summary>
     /// Used by both probes and as the default client timeout. The NAS message "no answer within 8
     /// s" repeats this value and must change with it.
@@ -41,10 +44,7 @@ public static class ReleaseSources
     /// switch) would otherwise make the next request fail without retry
     /// while the pool still recommends it.
     /// </summary>
-    private static readonly SocketsHttpHandler SharedHandler = new()
-    {
-        PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-    };
+    private static readonly HttpClientHandler SharedHandler = new();
 
     /// <summary>
     /// An empty string stands for "no non-system drive"; every caller checks Length == 0 before
@@ -99,7 +99,7 @@ public static class ReleaseSources
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // The temp file is created with the current-user-only ACL already in place, so the
             // token is never on disk under inherited permissions, not even before the rename.
-            using (var file = new FileInfo(tmp).Create(
+            using (var file = new FileStream(tmp,
                 FileMode.Create, FileSystemRights.Write, FileShare.None,
                 4096, FileOptions.None, OnlyCurrentUser()))
             {
@@ -239,7 +239,7 @@ public static class ReleaseSources
         {
             using var client = NewClient(token);
             using var req = new HttpRequestMessage(HttpMethod.Get,
-                $"https://api.github.com/repos/{GitHubOwner}/{GitHubRepo}/contents/manifest.json");
+                $"{GitHubApi}/repos/{GitHubOwner}/{GitHubRepo}/contents/manifest.json");
             // The raw media type returns the file content itself, not JSON metadata with base64
             // content.
             req.Headers.Accept.ParseAdd("application/vnd.github.raw");
@@ -305,7 +305,7 @@ public static class ReleaseSources
         {
             using var client = NewClient(token);
             using var req = new HttpRequestMessage(HttpMethod.Get,
-                $"https://api.github.com/repos/{GitHubOwner}/{GitHubRepo}/contents/{path}");
+                $"{GitHubApi}/repos/{GitHubOwner}/{GitHubRepo}/contents/{path}");
             req.Headers.Accept.ParseAdd("application/vnd.github.raw");
             using var resp = await client.SendAsync(req);
             // Callers get null both here and when there is no token, and cannot tell the two
@@ -436,7 +436,7 @@ public static class ReleaseSources
             // For example, app "tool" version "1.2" gives the tag "tool-v1.2".
             var tag = appId + "-v" + release.Version;
             using var relReq = new HttpRequestMessage(HttpMethod.Get,
-                $"https://api.github.com/repos/{GitHubOwner}/{GitHubRepo}/releases/tags/{tag}");
+                $"{GitHubApi}/repos/{GitHubOwner}/{GitHubRepo}/releases/tags/{tag}");
             relReq.Headers.Accept.ParseAdd("application/vnd.github+json");
             using var relResp = await client.SendAsync(relReq);
             if (!relResp.IsSuccessStatusCode)
@@ -487,7 +487,7 @@ public static class ReleaseSources
                     return (null, $"GitHub release {tag} is missing {name}.");
                 }
                 using var dl = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://api.github.com/repos/{GitHubOwner}/{GitHubRepo}/releases/assets/{asset.Id}");
+                    $"{GitHubApi}/repos/{GitHubOwner}/{GitHubRepo}/releases/assets/{asset.Id}");
                 dl.Headers.Accept.ParseAdd("application/octet-stream");
                 // Streams the body straight to the file instead of buffering whole assets in
                 // memory.
@@ -499,7 +499,7 @@ public static class ReleaseSources
                 }
                 // Saved under the recorded name (spaces kept), not the asset name, because
                 // Mismatch looks the file up by the recorded name.
-                await using var fs = File.Create(Path.Combine(dir, name));
+                using var fs = File.Create(Path.Combine(dir, name));
                 await resp.Content.CopyToAsync(fs);
             }
             // Runs after every file is written and closed. The payload is checked first, then the

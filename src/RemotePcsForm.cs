@@ -43,7 +43,7 @@ public sealed class RemotePcsForm : Form
     {
         _nasRoot = nasRoot;
         _isAdmin = isAdmin;
-        Text = Localization.T("Remote PCs");
+        Text = Localization.T("RemotePcsRemotePCs");
         StartPosition = FormStartPosition.CenterParent;
         Size = new Size(Theme.Px(860), Theme.Px(520));
         BackColor = Theme.Page;

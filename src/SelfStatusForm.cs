@@ -159,7 +159,7 @@ public sealed class SelfStatusForm : Form
     {
         var t = NewTable();
         // Appupdater itself is left out here because the About table already covers it.
-        foreach (var s in _all.Where(s => !string.Equals(s.Entry.Id, "appupdater", StringComparison.OrdinalIgnoreCase))
+        foreach (var s in (_all ?? []).Where(s => !string.Equals(s.Entry.Id, "appupdater", StringComparison.OrdinalIgnoreCase))
                               .OrderBy(s => s.Entry.DisplayName))
         {
             var state = s.LiveExeMissing ? HealthState.Unknown
@@ -244,6 +244,7 @@ public sealed class SelfStatusForm : Form
         if (IsDisposed) return;
         _sizes.SuspendLayout();
         ClearRows(_sizes);
+        _sizes.RowCount = 0;
         foreach (var (state, name, detail) in sizes) AddRow(_sizes, state, name, detail);
         _sizes.ResumeLayout();
         // First throws if no check carries this source name. The probes must always return one
@@ -766,15 +767,15 @@ public sealed class SelfStatusForm : Form
                 try
                 {
                     var r = await Task.Run(TailscaleService.Start);
-                    if (r.loginUrl != null)
+                    if (r.LoginUrl != null)
                     {
                         // If the browser cannot be opened the error is ignored. The login URL is
                         // still printed in the box below.
-                        try { Process.Start(new ProcessStartInfo(r.loginUrl) { UseShellExecute = true }); }
+                        try { Process.Start(new ProcessStartInfo(r.LoginUrl) { UseShellExecute = true }); }
                         catch { }
                     }
-                    Box(r.message + (r.loginUrl != null ? Environment.NewLine + r.loginUrl : ""),
-                        startTs.Text, icon: r.ok ? MessageBoxIcon.Information
+                    Box(r.Message + (r.LoginUrl != null ? Environment.NewLine + r.LoginUrl : ""),
+                        startTs.Text, icon: r.Ok ? MessageBoxIcon.Information
                         : MessageBoxIcon.Warning);
                     RefreshAwayInfo();
                 }

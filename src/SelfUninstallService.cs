@@ -175,7 +175,7 @@ public static class SelfUninstallService
     /// <summary>
     /// True when this folder sits inside a feed folder: a manifest.json two levels up.
     /// </summary>
-    private static bool IsInsideReleaseFeed(string dir)
+    internal static bool IsInsideReleaseFeed(string dir)
     {
         try
         {

@@ -188,7 +188,8 @@ internal sealed class ShellLink : IDisposable
         {
             error = null;
 
-            Type? type = Type.GetTypeFromProgID("WScript.Shell");
+            // Off Windows there is no COM: the managed stand-in in stubs/ plays WScript.Shell.
+            Type? type = OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("WScript.Shell") : typeof(WScriptShell);
             if (type is null)
             {
                 error = NoShell;

@@ -73,8 +73,7 @@ public static class ShortcutService
         // For example, a name "A/B" gives "A B.lnk". Trimming after replacement drops blanks left
         // at either end.
         string name = string.IsNullOrWhiteSpace(entry.Name) ? entry.Id : entry.Name;
-        foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, ' ');
-        return name.Trim() + ".lnk";
+        return AppInstallLocator.SanitizeForPath(name) + ".lnk";
     }
 
     /// <summary>Finds a file by name under a root, up to three levels down; optionally skips the root itself.</summary>

@@ -128,9 +128,9 @@ public static class SupportRunner
             case "sync-entitlements":
                 // Works with no releases root too.
                 var counts = await syncEntitlements();
-                // Success is judged from the text only: any "not installed" or "failed" in the
-                // counts marks the job failed, while the whole text is still kept as the detail.
-                return (!counts.Contains("not installed") && !counts.Contains("failed"), counts, null);
+                // Success is judged from the text only: a failed install ("<name>: not installed - ...")
+                // or "failed" marks the job failed; a skip ("<id> not installed: hidden ...") does not.
+                return (!counts.Contains(": not installed") && !counts.Contains("failed"), counts, null);
         }
         // Every action below needs the releases root; an unknown action also ends here with this
         // message when the root is missing.

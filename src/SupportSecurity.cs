@@ -163,7 +163,7 @@ public static class SupportSecurity
             AccessControlType.Allow));
         // The ACL is applied as the file is created. CreateNew fails on an existing file, and
         // FileShare.None keeps other handles out while this stream is open.
-        return new FileInfo(file).Create(
+        return new FileStream(file,
             FileMode.CreateNew,
             FileSystemRights.ListDirectory | FileSystemRights.CreateFiles | FileSystemRights.AppendData
             | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes

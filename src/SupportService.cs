@@ -377,7 +377,7 @@ public static class SupportService
 
     // Visible for testing: validates the request id before it is embedded
     // into any path (unvalidated ids allow path traversal).
-    internal static bool ValidId(string id) => id != null && Regex.IsMatch(id, @"^\d{14}-[0-9a-f]{8}$");
+    internal static bool ValidId(string id) => id != null && Regex.IsMatch(id, @"^\d{14}-[0-9A-Fa-f]{8}$");
 
     /// <summary>
     /// The marker's existence is all that counts. MarkDone writes a timestamp only for people

@@ -32,6 +32,33 @@ public static class McpPairingCode
         return "FSHL-" + Convert.ToBase64String(json).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     }
 
+    /// <summary>The inverse of <see cref="Create"/>: the server's root address (without /sse) and
+    /// the token a pairing code carries. False, with both "", for anything that is not a whole
+    /// valid code.</summary>
+    public static bool TryRead(string? code, out string serverUrl, out string token)
+    {
+        serverUrl = token = "";
+        var c = code?.Trim() ?? "";
+        if (!c.StartsWith("FSHL-", StringComparison.Ordinal)) return false;
+        try
+        {
+            var b64 = c.Substring(5).Replace('-', '+').Replace('_', '/');
+            var json = Convert.FromBase64String(b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '='));
+            using var doc = JsonDocument.Parse(json);
+            var u = doc.RootElement.GetProperty("u").GetString() ?? "";
+            var t = doc.RootElement.GetProperty("t").GetString() ?? "";
+            // The same token rules Create applies.
+            if (t.Length is < 8 or > 400 || Array.Exists(t.ToCharArray(), char.IsWhiteSpace)) return false;
+            if (!TryNormalizeUrl(u, out var root)) return false;
+            (serverUrl, token) = (root, t);
+            return true;
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>True for addresses on the local network or tailnet: loopback,
     /// private and link-local ranges, 100.64.0.0/10, bare machine names and
     /// .ts.net/.local hosts.</summary>
