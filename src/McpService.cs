@@ -79,9 +79,6 @@ public static class McpService
         }
         if (!McpPairingCode.TryNormalizeUrl(url, out var root))
             return "the address must be an http:// or https:// server address, such as http://host:8000";
-        // The token travels as a bearer header: only to the home network or the tailnet.
-        if (!McpPairingCode.IsTrustedEndpoint(root))
-            return "the address is not on the home network or the tailnet";
         if (token.Length is < 8 or > 400 || token.Any(char.IsWhiteSpace))
             return "that does not look like an MCP token";
         return Write(root, token);

@@ -1,10 +1,3 @@
-namespace System.Runtime.CompilerServices
-{
-    /// <summary>net48 lacks it; the compiler needs only the name.</summary>
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute { }
-}
-
 namespace AppUpdater.Tests
 {
     /// <summary>Keeps the tests' per-user folders (data folder, desktop) and health file inside one
