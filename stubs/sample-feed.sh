@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
 # Stand-in for the NAS release share: builds a sample releases root with the NAS layout for runs, from
-# stubs/sample-app.sh (the apps' payload) and, when install.sh has built it, the Remote Desktop app stand-in.
+# stubs/sample-app.cs.in (the apps' payload, compiled with mono's mcs) and, when install.sh has built it, the
+# Remote Desktop app stand-in.
 #   OUT/releases/manifest.json                      {"apps":[...]}, install paths relative to the root, "/" only
 #   OUT/releases/<id>/releases.json                 {"releases":[...]}, SHA-256 of every payload and companion
-#   OUT/releases/<id>/<version>/<Exe>.exe           payload (starts when launched) + VERSION.txt (+ companions)
+#   OUT/releases/<id>/<version>/<Exe>.exe           payload (a managed exe: starts when launched) + VERSION.txt
+#                                                   (+ companions)
 #   OUT/releases/_machines/<HOST>/                  this PC's machine folder (host name upper-cased, as the program keys it)
 #   OUT/installs/<id>/                              installed copies: hello-tool 1.0.0 (update available),
 #                                                   desk-clock 1.0.0 (up to date); notes-app and Remote Desktop not installed
@@ -19,6 +21,7 @@ root=$out/releases
 rm -rf "$root" "$out/installs"
 # Mono's Environment.MachineName is the host name up to the first dot; SafeHostname upper-cases it and
 # turns anything but letters, digits, '-', '_' and '.' into '_'.
+command -v mcs >/dev/null || { echo "sample-feed.sh: mcs (mono-complete) is needed" >&2; exit 1; }
 host=$(hostname | cut -d. -f1 | tr '[:lower:]' '[:upper:]' | sed 's/[^A-Z0-9._-]/_/g')
 mkdir -p "$root/_machines/$host"
 
@@ -35,7 +38,8 @@ release() {
     local id=$1 exe=$2 v=$3 date=$4 more=${5:-} d=$root/$1/$3 files="" f c
     mkdir -p "$d"
     if [ "$exe" = RemoteDesktopApp.exe ]; then install -m 755 "$rda" "$d/$exe"
-    else sed -e "s/@APP@/$id/" -e "s/@VERSION@/$v/" "$here/sample-app.sh" > "$d/$exe"; chmod 755 "$d/$exe"; fi
+    else sed -e "s/@APP@/$id/" -e "s/@VERSION@/$v/" "$here/sample-app.cs.in" > "$out/payload.cs"
+         mcs -nologo -out:"$d/$exe" "$out/payload.cs" >&2; rm "$out/payload.cs"; fi
     printf '%s\n' "$v" > "$d/VERSION.txt"
     for c in "${@:6}"; do printf '%s\n' "${c#*=}" > "$d/${c%%=*}"; done
     for f in "$d"/*; do
