@@ -78,9 +78,9 @@ public sealed class BugDropForm : Form
         _status = new Label { AutoSize = true, MaximumSize = new Size(Theme.Px(660), 0), ForeColor = Theme.Text };
         grid.Controls.Add(_status);
         grid.RowCount = grid.Controls.Count;
-        for (int i = 0; i < grid.RowCount; i++)
-            grid.RowStyles.Add(grid.GetControlFromPosition(0, i) == Description ? new RowStyle(SizeType.Percent, 60)
-                : grid.GetControlFromPosition(0, i) == _fileList ? new RowStyle(SizeType.Percent, 40) : new RowStyle(SizeType.AutoSize));
+        foreach (Control c in grid.Controls)
+            grid.RowStyles.Add(c == Description ? new RowStyle(SizeType.Percent, 60)
+                : c == _fileList ? new RowStyle(SizeType.Percent, 40) : new RowStyle(SizeType.AutoSize));
 
         var bar = new FlowLayoutPanel
         {

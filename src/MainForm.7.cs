@@ -315,7 +315,7 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>Reloads every app's state and the list.</summary>
-    private async Task RefreshListAsync()
+    internal async Task RefreshListAsync()
     {
         try { await RefreshListCoreAsync(); }
         finally
@@ -334,8 +334,9 @@ public sealed partial class MainForm : Form
     private static long? GetLatestReleaseSize(AppStatus s) =>
         s.LatestRelease is { } r ? SizeKb(Path.Combine(r.SourceRoot ?? s.ReleasesRootDir, r.File)) : null;
 
+    // Rounded up, as Explorer shows sizes: a small exe reads 1 KB, not 0 KB.
     private static long? SizeKb(string? path) =>
-        !string.IsNullOrEmpty(path) && File.Exists(path) ? new FileInfo(path).Length / 1024 : null;
+        !string.IsNullOrEmpty(path) && File.Exists(path) ? (new FileInfo(path).Length + 1023) / 1024 : null;
 
     /// <summary>App Updater's own entry; the list itself leaves it out.</summary>
     private AppStatus? FindSelfStatus() =>

@@ -87,7 +87,7 @@ public sealed partial class MainForm : Form
         await GuardAsync("ui.install", InstallSelectedCore);
     }
 
-    private async Task InstallSelectedCore()
+    internal async Task InstallSelectedCore()
     {
         // This returns before the button is disabled, so nothing needs restoring.
         if (_busy) return;

@@ -212,8 +212,13 @@ public static class UpdateService
             done += read;
             progress?.Report((int)Math.Min(99, done * 100 / total));
         }
+        // Under Mono a new file has no run bit, and a script or native payload without it cannot start: keep the release file's.
+        if (Environment.OSVersion.Platform == PlatformID.Unix && access(from, 1) == 0) chmod(to, 0x1ED);
         return done;
     }
+
+    [System.Runtime.InteropServices.DllImport("libc")] private static extern int access(string path, int mode);
+    [System.Runtime.InteropServices.DllImport("libc")] private static extern int chmod(string path, int mode);
 
     /// <summary>Undoes a failed install: the copied files go, the moved ones come back.</summary>
     private static void PutBack(List<string> copied, List<(string From, string To)> moved, string? backup)

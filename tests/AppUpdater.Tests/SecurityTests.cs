@@ -5,6 +5,7 @@ namespace AppUpdater.Tests;
 
 /// <summary>Release-feed signatures, signed support requests and texts, the admin key file, and the
 /// What's New auto-show rule.</summary>
+[Collection("admin key")]
 public class SecurityTests
 {
     static ReleaseEntry Entry(string date, string? keyId = null) =>

@@ -4,6 +4,7 @@ using System.Text.Json;
 namespace AppUpdater.Tests;
 
 /// <summary>Remote support between an admin key and this PC, over a NAS folder the test makes.</summary>
+[Collection("admin key")]
 public class SupportTests
 {
     static readonly string Host = Environment.MachineName;
