@@ -130,11 +130,16 @@ public static class ReleaseSources
 
     /// <summary>A token file is the current Windows user only - the other
     /// accounts on a computer must not copy it off the drive.</summary>
-    private static void LockToCurrentUser(string file) =>
-        new FileInfo(file).SetAccessControl(OnlyCurrentUser());
+    private static void LockToCurrentUser(string file)
+    {
+        // Off Windows no ACL is set, as SupportSecurity.CreateLockedFile does.
+        if (OperatingSystem.IsWindows()) new FileInfo(file).SetAccessControl(OnlyCurrentUser());
+    }
 
     private static FileSecurity OnlyCurrentUser()
     {
+        // Off Windows there is no Windows account to name, and the file stream ignores the ACL.
+        if (!OperatingSystem.IsWindows()) return new FileSecurity();
         var me = WindowsIdentity.GetCurrent().User!;
         var sec = new FileSecurity();
         // Protected with no inheritance: only the single rule added below applies, and inherited
@@ -390,7 +395,8 @@ public static class ReleaseSources
         var trimmed = downloadDir.TrimEnd('\\');
         // A release file with no folder lives directly in the download folder.
         if (sub.Length == 0) return trimmed;
-        return trimmed.EndsWith("\\" + sub, StringComparison.OrdinalIgnoreCase)
+        // The platform's separator: under Mono (MONO_IOMAP=all) GetDirectoryName gives "/" between folders.
+        return trimmed.EndsWith(Path.DirectorySeparatorChar + sub, StringComparison.OrdinalIgnoreCase)
             ? trimmed[..^(sub.Length + 1)]
             : null; // unrecognized layout: better no shortcut than a wrong one
     }

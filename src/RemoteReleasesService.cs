@@ -74,10 +74,10 @@ public static class RemoteReleasesService
         return await Task.WhenAny(probe, Task.Delay(Cap)) == probe && probe.Result;
     }
 
-    /// <summary>Whether the host answers on the SMB port within two seconds. No host is probed
-    /// when the feed is a local folder.</summary>
+    /// <summary>Whether the host answers on the SMB port within two seconds. A local feed folder
+    /// still lets the drive link probe the NAS names (their own setting, APPUPDATER_NAS_HOSTS).</summary>
     public static bool IsHostReachableSync(string host) =>
-        !NasIsLocalFolder && NasNameService.TcpOpen(host, 445);
+        NasNameService.TcpOpen(host, 445);
 
     /// <summary>True for one plain folder or file name ("1.2.0", "Tool.exe"): not blank, not "." or "..",
     /// and no separator, drive colon or other character a Windows name cannot hold.</summary>

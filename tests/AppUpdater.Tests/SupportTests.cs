@@ -3,6 +3,11 @@ using System.Text.Json;
 
 namespace AppUpdater.Tests;
 
+// Alone, after the parallel collections: MainForm.ReleasesRootOverride, which UpdateTests, StartupGuardTests
+// and MainFormTests set, moves the state folder that consent and done marks live in.
+[CollectionDefinition("admin key", DisableParallelization = true)]
+public sealed class AdminKeyCollection { }
+
 /// <summary>Remote support between an admin key and this PC, over a NAS folder the test makes.</summary>
 [Collection("admin key")]
 public class SupportTests
@@ -142,6 +147,51 @@ public class SupportTests
 
             Assert.True(SupportService.ReadResult(nas, Host, skip.Id)!.Ok);
             Assert.False(SupportService.ReadResult(nas, Host, fail.Id)!.Ok);
+        }
+    }
+
+    [Fact]
+    public async Task A_screen_session_request_starts_the_installed_remote_desktop_host_and_the_admin_can_connect()
+    {
+        var nas = NewNas();
+        SupportService.EnsureAdminKeyPublished(nas);
+        // Remote Desktop installed from a feed: the stand-in app of stubs/install.sh, run bit and all.
+        var payload = Path.Combine(Environment.GetEnvironmentVariable("APPUPDATER_STANDINS")!, "payloads", "RemoteDesktopApp.exe");
+        var releases = TestHome.NewFolder("releases");
+        var version = Directory.CreateDirectory(Path.Combine(releases, "remote-desktop-app", "0.3.10")).FullName;
+        File.Copy(payload, Path.Combine(version, "RemoteDesktopApp.exe"));
+        var live = Path.Combine(TestHome.NewFolder("apps"), "RemoteDesktopApp.exe");
+        var status = new AppStatus
+        {
+            Entry = new AppEntry { Id = "remote-desktop-app", Name = "Remote Desktop" },
+            ReleasesRootDir = Path.GetDirectoryName(version)!,
+            LocalOverridePath = live,
+            Releases = [new ReleaseEntry { Version = "0.3.10", File = "0.3.10/RemoteDesktopApp.exe", Sha256 = VerificationService.ComputeSha256(payload) }],
+        };
+        UpdateService.InstallVersion(releases, status, status.Releases[0], null, false);
+
+        Assert.True(SupportConsent.Accept(SupportService.ReadPublishedAdminKey(nas)));
+        string? pairing = null;
+        try
+        {
+            var req = SupportService.SendRequest(nas, Host, "screen-session", "");
+            await SupportRunner.RunPendingAsync(nas, releases, [status],
+                (s, nonce) => SupportRunner.StartScreenSession(nas, s, releases, nonce), _ => { },
+                () => Task.FromResult("nothing to do"));
+
+            var result = SupportService.ReadResult(nas, Host, req.Id)!;
+            Assert.True(result.Ok, result.Detail);
+            pairing = result.PairingFile;
+            Assert.Equal(SupportService.ScreenPairingPath(nas, Host, req.Nonce), pairing);
+            Assert.True(File.Exists(pairing));
+            // The admin's viewer reads the pairing file the host published.
+            Assert.Equal(0, StandIns.Run(live, "--connect", pairing!).Code);
+        }
+        finally
+        {
+            SupportConsent.TurnOff();
+            // The host ends once its pairing file is gone.
+            if (pairing != null) File.Delete(pairing);
         }
     }
 }

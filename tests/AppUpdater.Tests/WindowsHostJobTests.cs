@@ -259,4 +259,57 @@ public class WindowsHostJobTests(StandIns standIns)
         Assert.True(File.Exists(rule));
         Assert.Equal(0, StandIns.Run(exe, "--check-firewall").Code);
     }
+
+    [Fact]
+    public async Task GitHub_token_is_saved_the_mirror_feed_built_and_a_missing_release_downloaded_and_installed()
+    {
+        // A private repository on stubs/github_api.py: one app, its release assets under _release-assets.
+        var repo = TestHome.NewFolder("gh");
+        Directory.CreateDirectory(Path.Combine(repo, "tool"));
+        var assets = Directory.CreateDirectory(Path.Combine(repo, "_release-assets", "tool-v1.2.0")).FullName;
+        File.WriteAllText(Path.Combine(assets, "Tool.exe"), "tool 1.2.0");
+        File.WriteAllText(Path.Combine(repo, "manifest.json"), """{"apps":[{"id":"tool","name":"Tool","releasesDir":"tool","liveExePath":"../installs/tool/Tool.exe"}]}""");
+        File.WriteAllText(Path.Combine(repo, "tool", "releases.json"),
+            $$"""{"releases":[{"version":"1.2.0","file":"1.2.0/Tool.exe","sha256":"{{StandIns.Sha256(Path.Combine(assets, "Tool.exe"))}}"}]}""");
+        const string token = "ghp_0123456789abcdefghij0123456789";
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var server = Process.Start(new ProcessStartInfo("python3",
+            $"\"{Path.Combine(standIns.Dir, "servers", "github_api.py")}\" --root \"{repo}\" --token {token} --port {port}") { UseShellExecute = false })!;
+        var api = Environment.GetEnvironmentVariable("APPUPDATER_GITHUB_API");
+        Environment.SetEnvironmentVariable("APPUPDATER_GITHUB_API", $"http://127.0.0.1:{port}");
+        try
+        {
+            for (var i = 0; i < 50 && !NasNameService.TcpOpen("127.0.0.1", port); i++) Thread.Sleep(100);
+            Assert.Equal("that does not look like a GitHub token", ReleaseSources.SaveToken("short"));
+            Assert.Null(ReleaseSources.SaveToken(token));
+            Assert.Equal(HealthState.Ok, (await ReleaseSources.ProbeGitHubAsync()).State);
+
+            var feed = await ReleaseSources.BuildGitHubFeedAsync();
+            Assert.NotNull(feed);
+            var status = ManifestService.LoadAppStatuses(feed!, false).Single();
+            var release = status.LatestRelease!;
+            Assert.False(File.Exists(Path.Combine(status.ReleasesRootDir, release.File)));   // the mirror holds the lists only
+
+            Assert.Null(await MainForm.EnsureReleaseFileAvailableAsync(status, release));
+            Assert.Equal("tool 1.2.0", File.ReadAllText(Path.Combine(release.SourceRoot!, release.File)));
+            status.LocalOverridePath = Path.Combine(TestHome.NewFolder("job"), "Tool.exe");
+            UpdateService.InstallVersion(feed!, status, release, null, false);
+            Assert.Equal("tool 1.2.0", File.ReadAllText(status.LocalOverridePath));
+
+            // An asset that no longer matches its recorded SHA-256 is not kept.
+            File.WriteAllText(Path.Combine(assets, "Tool.exe"), "tampered");
+            var (dir, error) = await ReleaseSources.DownloadReleaseAsync("tool", release);
+            Assert.Null(dir);
+            Assert.Contains("does not match its recorded SHA-256", error);
+        }
+        finally
+        {
+            Assert.Null(ReleaseSources.RemoveToken());
+            Environment.SetEnvironmentVariable("APPUPDATER_GITHUB_API", api);
+            server.Kill();
+        }
+    }
 }
