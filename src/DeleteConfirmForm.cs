@@ -7,15 +7,17 @@ namespace AppUpdater;
 public sealed class DeleteConfirmForm : Form
 {
     private readonly CheckBox _others, _settings;
+    private readonly UpdateService.DeletePlan _plan;
     /// <summary>
-    /// A hidden box never counts. This matters because _others starts checked even when there are
-    /// no other copies.
+    /// A box not shown never counts. This matters because _others starts checked even when there are
+    /// no other copies. Decided from the plan, as the boxes are hidden once the dialog has closed.
     /// </summary>
-    public bool AlsoOtherCopies => _others.Checked && _others.Visible;
-    public bool AlsoSettings => _settings.Checked && _settings.Visible;
+    public bool AlsoOtherCopies => _others.Checked && _plan.OtherCopies.Count > 0;
+    public bool AlsoSettings => _settings.Checked && _plan.SettingsFolders.Count > 0;
 
     public DeleteConfirmForm(string appName, UpdateService.DeletePlan plan)
     {
+        _plan = plan;
         Text = string.Format(Localization.T("DelTitle"), appName);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         StartPosition = FormStartPosition.CenterParent;

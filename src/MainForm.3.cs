@@ -189,10 +189,11 @@ public sealed partial class MainForm : Form
             _lastMachineStatusUtc = statusNow;
         }
 
-        // Opt-in diagnostics.
+        // Opt-in diagnostics. The report is written on every refresh outside the sandbox: with
+        // consent off, that removes an old one from the NAS.
+        WriteSupportReportIfDue();
         if (ReleasesRootOverride is null && SupportConsent.IsEnabled())
         {
-            WriteSupportReportIfDue();
             EnsureSupportTimer();
             await PollSupportAsync();
         }

@@ -121,14 +121,14 @@ public static class OpenCheckService
     /// is prompted for before the launch, unless the app is already running.</summary>
     internal static int RunOpen(string id, string? exeHint)
     {
-        // The wait is capped at OpenCapSeconds. A lookup still running after that is ignored, and
-        // the launch falls back to the --exe hint.
         var check = Task.Run(() => Lookup(id));
-        var found = check.Wait(TimeSpan.FromSeconds(OpenCapSeconds)) &&
-                    check.Status == TaskStatus.RanToCompletion ? check.Result : null;
         var exe = exeHint;
         try
         {
+            // The wait is capped at OpenCapSeconds. A lookup still running after that is ignored, and
+            // the launch falls back to the --exe hint; a failed lookup rethrows here and is caught below.
+            var found = check.Wait(TimeSpan.FromSeconds(OpenCapSeconds)) &&
+                        check.Status == TaskStatus.RanToCompletion ? check.Result : null;
             if (found is { } f)
             {
                 var live = ManifestService.ResolveLiveExePath(f.Root, f.Status);
@@ -161,8 +161,9 @@ public static class OpenCheckService
         // No click is waiting here, so the lookup gets 90 seconds. On a timeout the run exits
         // quietly with 0.
         var task = Task.Run(() => id == AnyApp ? FindByExeAsync(callerExe!) : Lookup(id));
-        if (!task.Wait(TimeSpan.FromSeconds(90)) || task.Status != TaskStatus.RanToCompletion)
-            return 0;
+        // A failed lookup counts as no answer.
+        try { if (!task.Wait(TimeSpan.FromSeconds(90)) || task.Status != TaskStatus.RanToCompletion) return 0; }
+        catch (AggregateException) { return 0; }
         var found = task.Result;
         if (found == null || !OffersUpdate(found.Status)) return 0;
         var live = ManifestService.ResolveLiveExePath(found.Root, found.Status);

@@ -39,10 +39,8 @@ public static class ReleaseSources
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(8);
 
     /// <summary>
-    /// Process-wide handler whose pooled connections are retired after five
-    /// minutes: a connection that died silently (computer asleep, network
-    /// switch) would otherwise make the next request fail without retry
-    /// while the pool still recommends it.
+    /// Process-wide handler shared by every client, so they share one connection pool. net48's
+    /// HttpClientHandler has no pooled-connection lifetime: connections are not retired on a timer.
     /// </summary>
     private static readonly HttpClientHandler SharedHandler = new();
 

@@ -3,7 +3,8 @@
 # directory (the relative Windows paths) and DIR/bin on PATH (the programs started by bare name):
 #   WindowsPowerShell/v1.0/powershell.exe  Tailscale/tailscale.exe  drivers/etc/hosts (the Windows hosts file)
 #   bin/  schtasks.exe conhost.exe explorer.exe osk.exe xdg-open
-#   lib/libwinapi-standin.so   advapi32 Cred* and mpr WNet*, reached through AppUpdater.exe.config's dllmap
+#   lib/libwinapi-standin.so   advapi32 Cred* and mpr WNet*, reached through the dllmap in mono-config
+#   mono-config                Mono's own config plus that dllmap (MONO_CONFIG), so every copy of the exe reaches it
 #   pwsh/                      PowerShell 7.6.10 (NuGet's PowerShell dotnet tool), with the prelude as its profile
 #   servers/                   github_api.py mcp_server.py pihole.py listen.py
 #   payloads/RemoteDesktopApp.exe   the Remote Desktop app for the sample feed
@@ -23,6 +24,9 @@ for name in explorer.exe osk.exe xdg-open; do install -m 755 "$here/opened.sh" "
 install -m 755 "$here"/{github_api,mcp_server,pihole,listen}.py "$dir/servers/"
 gcc -shared -fPIC -O2 -o "$dir/lib/libwinapi-standin.so" "$here/winapi.c" -ldl
 gcc -O2 -o "$dir/payloads/RemoteDesktopApp.exe" "$here/remote_desktop_app.c"
+# Mono's system config with the two Windows DLLs mapped to the stand-in library, for every exe Mono runs.
+sed "s#</configuration>#\t<dllmap dll=\"advapi32.dll\" target=\"$dir/lib/libwinapi-standin.so\" os=\"!windows\" />\n\t<dllmap dll=\"mpr.dll\" target=\"$dir/lib/libwinapi-standin.so\" os=\"!windows\" />\n</configuration>#" \
+  /etc/mono/config > "$dir/mono-config"
 [ -f "$dir/drivers/etc/hosts" ] || printf '127.0.0.1 localhost\n' > "$dir/drivers/etc/hosts"
 [ -x "$dir/pwsh/pwsh" ] || dotnet tool install --tool-path "$dir/pwsh" PowerShell --version 7.6.10 >/dev/null
 export POWERSHELL_TELEMETRY_OPTOUT=1 POWERSHELL_UPDATECHECK=Off
@@ -35,7 +39,7 @@ cp "$here/powershell-prelude.ps1" "$("$dir/pwsh/pwsh" -NoProfile -NonInteractive
 nss=$(find /usr/lib /lib -name libnss_wrapper.so 2>/dev/null | head -n1)
 [ -z "$nss" ] || nss="export LD_PRELOAD=$nss NSS_WRAPPER_HOSTS=$dir/drivers/etc/hosts"
 cat > "$dir/env.sh" <<EOF
-export APPUPDATER_STANDINS=$dir MONO_IOMAP=all
+export APPUPDATER_STANDINS=$dir MONO_IOMAP=all MONO_CONFIG=$dir/mono-config
 export PATH=$dir/bin:\$PATH LD_LIBRARY_PATH=$dir/lib\${LD_LIBRARY_PATH:+:\$LD_LIBRARY_PATH}
 $nss
 export APPUPDATER_NAS_HOSTS=127.0.0.2,127.0.0.1 APPUPDATER_NAS_LAN_IP=127.0.0.1 APPUPDATER_NAS_TAILNET_IP=127.0.0.2

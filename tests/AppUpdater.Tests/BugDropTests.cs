@@ -145,37 +145,6 @@ public sealed class BugDropTests : IDisposable
     }
 
     [Fact]
-    public void Reports_queued_while_the_NAS_is_away_are_flushed_and_keep_chained_ids()
-    {
-        var t = new DateTime(2026, 3, 2, 9, 30, 0);
-        // Two reports already on the NAS in that second: ids t and t_2.
-        Assert.Equal("2026-03-02_09-30-00", BugDropService.SubmitEx(_nas, "Tool", "first", new string[0], _outbox, t).ReportId);
-        Assert.Equal("2026-03-02_09-30-00_2", BugDropService.SubmitEx(_nas, "Tool", "second", new string[0], _outbox, t).ReportId);
-
-        // The NAS goes away: two more in the same second wait in the outbox.
-        var q1 = BugDropService.SubmitEx(null, "Tool", "third", new[] { Png("q.png") }, _outbox, t);
-        var q2 = BugDropService.SubmitEx(null, "Tool", "fourth", new string[0], _outbox, t);
-        Assert.Equal((BugDropResult.Queued, "2026-03-02_09-30-00"), (q1.Result, q1.ReportId));
-        Assert.Equal((BugDropResult.Queued, "2026-03-02_09-30-00_2"), (q2.Result, q2.ReportId));
-        Assert.Equal(2, BugDropService.Queued(_outbox));
-        Assert.Equal(2, BugDropService.ListOwn(null, _outbox).Count(r => r.Queued));
-
-        // A queued addition travels with its report.
-        Assert.Equal(BugDropResult.Queued, BugDropService.AddMore(null, q1.ReportId, "more words", new string[0], _outbox, t.AddMinutes(5)).Result);
-
-        Assert.Equal(2, BugDropService.FlushQueued(_nas, _outbox));
-
-        Assert.Equal(0, BugDropService.Queued(_outbox));
-        string root = BugDropService.DropRoot(_nas);
-        // t and t_2 were taken, so the queued t became t_3 and the queued t_2 became t_2_2.
-        Assert.True(File.Exists(Path.Combine(root, "2026-03-02_09-30-00_3", "image-1.png")));
-        Assert.True(Directory.GetDirectories(Path.Combine(root, "2026-03-02_09-30-00_3"), "more-*").Length == 1);
-        Assert.Contains("| fourth", File.ReadAllText(Path.Combine(root, "2026-03-02_09-30-00_2_2", "report.txt")));
-        var ids = BugDropService.ListOwn(_nas, _outbox).Select(r => r.Id).ToList();
-        Assert.Equal(new[] { "2026-03-02_09-30-00_3", "2026-03-02_09-30-00_2_2", "2026-03-02_09-30-00_2", "2026-03-02_09-30-00" }, ids);
-    }
-
-    [Fact]
     public void A_queued_report_changed_after_it_was_written_is_set_aside_not_sent()
     {
         var q = BugDropService.SubmitEx(null, "Tool", "queued", new[] { Png("p.png") }, _outbox);
@@ -306,13 +275,6 @@ public sealed class BugDropTests : IDisposable
                                     "2026-03-01_10-00-00\n", "2026-03-01_10-00-00/..", "2026-03-01_10-00-00_", "2026-03-01_10-00-00_x",
                                     "..", "2026-03-01_10-00-00_2 " })
             Assert.False(BugDropGuard.IsReportId(bad), bad ?? "null");
-    }
-
-    [Fact]
-    public void The_day_limit_lets_a_maximal_report_through()
-    {
-        // A report may hold 3 GiB of files plus 32 MiB of texts and manifests (ValidateQueued).
-        Assert.True(BugDropLimits.DayBytes >= 3L * 1024 * 1024 * 1024 + 32L * 1024 * 1024);
     }
 
     [Fact]

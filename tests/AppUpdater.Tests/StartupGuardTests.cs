@@ -54,15 +54,38 @@ public sealed class StartupGuardTests : IDisposable
     }
 
     [Fact]
-    public void Rollback_is_due_only_after_repeated_failed_starts_and_never_in_the_sandbox()
+    public void The_third_failed_start_rolls_back_to_the_older_backup_and_starts_it_but_not_in_the_sandbox()
     {
-        StartupGuard.Begin();
-        Assert.False(StartupRollback.TryRollbackAndExit());   // first start: nothing to roll back
+        // The running exe is this build's AppUpdater.exe; an older build's backup is kept beside it,
+        // a script that notes how it was started. The exe is put back after the test.
+        string live = Environment.ProcessPath!, dir = Path.GetDirectoryName(live)!;
+        string backup = Path.Combine(UpdateService.LocalBackupRoot(dir, "appupdater"), "0.9.0_20260101_090000");
+        string started = Path.Combine(_tmp, "started.txt");
+        Directory.CreateDirectory(backup);
+        string script = $"#!/bin/sh\necho \"$*\" > \"{started}\"\n";
+        File.WriteAllText(Path.Combine(backup, "AppUpdater.exe"), script);
+        using (var chmod = System.Diagnostics.Process.Start("chmod", $"755 \"{Path.Combine(backup, "AppUpdater.exe")}\"")!) chmod.WaitForExit();
+        try
+        {
+            StartupGuard.Begin();
+            NextProcess(); StartupGuard.Begin();
+            Assert.False(StartupRollback.TryRollbackAndExit());   // two starts: nothing
+            NextProcess(); StartupGuard.Begin();
+            MainForm.ReleasesRootOverride = _tmp;
+            Assert.False(StartupRollback.TryRollbackAndExit());   // the sandbox never rolls back
+            Assert.False(File.Exists(live + ".old"));
 
-        for (int i = 1; i < StartupRollback.StartsBeforeRollback; i++) { NextProcess(); StartupGuard.Begin(); }
-        Assert.Equal(StartupRollback.StartsBeforeRollback, StartupGuard.PendingStarts);
-        MainForm.ReleasesRootOverride = _tmp;
-        Assert.False(StartupRollback.TryRollbackAndExit());
+            MainForm.ReleasesRootOverride = null;
+            Assert.True(StartupRollback.TryRollbackAndExit());
+            Assert.Equal(script, File.ReadAllText(live));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(started) && File.ReadAllText(started).Trim() == SelfBootService.NoRelaunchFlag, 10000),
+                "the older build was not started");
+        }
+        finally
+        {
+            if (File.Exists(live + ".old")) { File.Delete(live); File.Move(live + ".old", live); }
+            Directory.Delete(Path.GetDirectoryName(UpdateService.LocalBackupRoot(dir, "appupdater"))!, true);
+        }
     }
 
     [Fact]

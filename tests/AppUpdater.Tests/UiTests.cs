@@ -120,14 +120,21 @@ public class UiTests : IDisposable
     }
 
     [Fact]
-    public void Update_progress_window_takes_reports_after_it_finished_or_was_closed()
+    public void Update_progress_window_shows_each_apps_outcome_in_its_row_and_takes_reports_after_it_was_closed()
     {
         var form = new UpdateProgressForm([("a", "App A"), ("b", "App B")]);
         form.SetUpdating("a");
         form.SetDone("a", "2.0.0");
+        form.SetFailed("b", "disk full");
         form.SetFailed("unknown", "no such row");
         form.MarkFinished();
         form.MarkFinished();
+        // Three cells a row: name, bar, state.
+        var cells = form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TableLayoutPanel>().Single().Controls.Cast<Control>().ToArray();
+        Assert.Equal(["App A", string.Format(Localization.T("RowDone"), "2.0.0"), "App B", string.Format(Localization.T("RowFailed"), "disk full")],
+            new[] { cells[0].Text, cells[2].Text, cells[3].Text, cells[5].Text });
+        Assert.Equal((100, Theme.Ok.ToArgb(), 0, Theme.Missing.ToArgb()),
+            (((ThemedProgressBar)cells[1]).Value, cells[2].ForeColor.ToArgb(), ((ThemedProgressBar)cells[4]).Value, cells[5].ForeColor.ToArgb()));
         Assert.Equal(Localization.T("UpdateProgressDone"), form.Text);
         form.Dispose();
         // The batch goes on after the user closed the window.

@@ -53,6 +53,21 @@ public sealed class StandInsCollection : ICollectionFixture<StandIns> { }
 public class WindowsHostJobTests(StandIns standIns)
 {
     [Fact]
+    public void The_built_exe_copied_alone_into_an_empty_folder_runs_a_headless_flag_to_its_end()
+    {
+        // The program copies, moves and rolls back itself as one file, so its libraries are inside it.
+        string dir = TestHome.NewFolder("one-exe"), feed = Directory.CreateDirectory(Path.Combine(dir, "feed")).FullName;
+        string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "App Updater")).FullName, "AppUpdater.exe");
+        File.Copy(Environment.ProcessPath!, exe);
+
+        var (code, output) = StandIns.Run("mono", exe, "--diagnose-now", feed, "1");
+
+        Assert.Equal((0, 1), (code, Directory.GetFiles(Path.GetDirectoryName(exe)!).Length));
+        Assert.StartsWith("diagnose.json written", output);
+        Assert.True(File.Exists(Path.Combine(AppLogCollector.AppDir(feed, "appupdater"), "diagnose.json")));
+    }
+
+    [Fact]
     public void Nas_sign_in_saves_the_login_for_every_nas_name_and_removing_it_forgets_it()
     {
         Assert.Equal("a user name and a password are both needed", NasCredentialService.Save("anna", ""));
