@@ -1,8 +1,8 @@
 /* Stand-in for the Windows Credential Manager (advapi32.dll: CredWrite, CredRead, CredDelete, CredFree)
  * and drive mapping (mpr.dll: WNetAddConnection2, WNetGetConnection, WNetCancelConnection2), as far as
- * NasCredentialService and NasLinkService call them. Mono reaches it through the dllmap in
- * the Mono config that stubs/install.sh writes (MONO_CONFIG). Saved logins and drive mappings are lines in <state>/credentials.tsv and
- * <state>/mappings.tsv, where <state> is $APPUPDATER_STANDINS/state, else ../state beside this library.
+ * NasCredentialService and NasLinkService call them. Mono reaches it through the dllmap in the Mono config
+ * that stubs/install.sh writes (MONO_CONFIG). Saved logins and drive mappings are lines in <state>/credentials.tsv
+ * and <state>/mappings.tsv, where <state> is $APPUPDATER_STANDINS/state, else ../state beside this library.
  * Build: gcc -shared -fPIC -o libwinapi-standin.so winapi.c -ldl (stubs/install.sh does it). */
 #define _GNU_SOURCE
 #include <dlfcn.h>
