@@ -154,7 +154,7 @@ public sealed class SlipTests : IDisposable
         File.WriteAllText(Path.Combine(feed, "hello", "releases.json"), "{\"releases\":[{\"version\":\"1.");
         string exe = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "installs")).FullName, "Hello.exe"), started = exe + ".started";
         File.WriteAllText(exe, $"#!/bin/sh\necho started > \"{started}\"\n");
-        using (var chmod = System.Diagnostics.Process.Start("chmod", $"755 \"{exe}\"")!) chmod.WaitForExit();
+        StandIns.Run("chmod", "755", exe);
         MainForm.ReleasesRootOverride = feed;
 
         Assert.Equal(0, OpenCheckService.Run(["--open", "hello-tool", "--exe", exe]));

@@ -64,7 +64,7 @@ public sealed class StartupGuardTests : IDisposable
         Directory.CreateDirectory(backup);
         string script = $"#!/bin/sh\necho \"$*\" > \"{started}\"\n";
         File.WriteAllText(Path.Combine(backup, "AppUpdater.exe"), script);
-        using (var chmod = System.Diagnostics.Process.Start("chmod", $"755 \"{Path.Combine(backup, "AppUpdater.exe")}\"")!) chmod.WaitForExit();
+        StandIns.Run("chmod", "755", Path.Combine(backup, "AppUpdater.exe"));
         try
         {
             StartupGuard.Begin();
