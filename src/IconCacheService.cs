@@ -111,6 +111,8 @@ public static class IconCacheService
         // Old icons a shortcut may still point at are recorded here; every other
         // file in the old folder is removed afterwards.
         var need = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Set when a shortcut cannot be opened: it may still point into the old folder.
+        var unread = false;
         using var host = ShellLink.Host.Create(out var hostError);
         // No shell-link host means nothing was re-pointed, so this returns before the sweep and
         // every old icon stays.
@@ -122,7 +124,7 @@ public static class IconCacheService
                 try
                 {
                     using var l = host.Open(link, out var werr);
-                    if (l == null) continue;
+                    if (l == null) { unread = true; issues.Add(Path.GetFileName(link) + ": " + werr); continue; }
                     var loc = l.Get("IconLocation") ?? "";
                     // The last comma separates the index, since the path itself may contain
                     // commas. "…\app-0123456789ab.ico,0" gives that path and "0", and a location
@@ -157,6 +159,8 @@ public static class IconCacheService
                     issues.Add(Path.GetFileName(link) + ": " + (ex.InnerException ?? ex).Message);
                 }
             }
+        // A shortcut that could not be read may need any old icon, so nothing is swept this time.
+        if (unread) return (repointed, 0, issues);
         // The listing is taken first because files are deleted while walking it.
         foreach (var old in Directory.EnumerateFiles(legacyDir).ToList())
             if (!need.Contains(old))

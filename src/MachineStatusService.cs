@@ -47,8 +47,8 @@ public static class MachineStatusService
             // v2 writes into the PC's own feed, the folder AccessTest calls "its own status
             // folder"; the flat _releases share is read-only for a PC then.
             string dir = NasLayout.IsMigrated(nasRoot, Environment.MachineName)
-                ? Path.Combine(NasLayout.HostRoot(nasRoot), NasLayout.MachineShare(nasRoot, Environment.MachineName),
-                               "_release", "_machines", pc)
+                ? Path.Combine(NasLayout.NewPcReleaseRoot(nasRoot, NasLayout.MachineShare(nasRoot, Environment.MachineName)),
+                               "_machines", pc)
                 : Path.Combine(nasRoot, "_machines", pc);
             var snapshot = new MachineStatusSnapshot
             {

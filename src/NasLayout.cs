@@ -351,8 +351,8 @@ public static class NasLayout
 		string? best = File.Exists(flat) ? flat : null;
 		try
 		{
-			string under = Path.Combine(HostRoot(flatNasRoot), MachineShare(flatNasRoot, host),
-				"_release", "_machines", pc, "status.json");
+			string under = Path.Combine(NewPcReleaseRoot(flatNasRoot, MachineShare(flatNasRoot, host)),
+				"_machines", pc, "status.json");
 			// The check is strictly newer, so on equal write times the flat copy is kept.
 			if (File.Exists(under) && (best == null || File.GetLastWriteTimeUtc(under) > File.GetLastWriteTimeUtc(best)))
 			{ best = under; }

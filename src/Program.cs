@@ -127,9 +127,10 @@ internal static class Program
             OtherAppsService.FlatFeedOverride = Path.GetFullPath(allArgs[flat + 1]);
         }
         // --identity <PC name>: pretend to be this machine, so the asset's known-PC map
-        // (and the in-use protection composed from it) can be exercised in a sandbox.
+        // (and the in-use protection composed from it) can be exercised in a sandbox. Like
+        // --flat-feed, it is honoured only together with a releases root.
         int identityArg = Array.IndexOf(allArgs, "--identity");
-        if (identityArg >= 0 && identityArg + 1 < allArgs.Length)
+        if (MainForm.ReleasesRootOverride != null && identityArg >= 0 && identityArg + 1 < allArgs.Length)
         {
             MainForm.IdentityOverride = allArgs[identityArg + 1];
         }

@@ -169,6 +169,10 @@ public static class SelfUninstallService
         if (AppProfile.IsSandbox)
             return false;
 
+        // The feed's own markers beside the exe, as PreflightRefusal checks them, or a feed above.
+        foreach (var marker in new[] { "manifest.json", "releases.json" })
+            if (File.Exists(Path.Combine(dir, marker)))
+                return true;
         return IsInsideReleaseFeed(dir);
     }
 

@@ -156,11 +156,11 @@ public static class VerificationService
         if (status.LiveExeMissing || !File.Exists(livePath))
             return new VerificationOutcome(status, Result.Missing, Localization.T("VerifyNotInstalledOnThis"));
 
-        // No release matching the installed version, or one without a payload hash, ends as
-        // NoRecordedHash.
+        // No release matching the installed version, or one without a payload hash (blank counts
+        // as none), ends as NoRecordedHash.
         var release = status.Releases.FirstOrDefault(r =>
             string.Equals(r.Version, status.InstalledVersion, StringComparison.OrdinalIgnoreCase));
-        if (release?.Sha256 == null)
+        if (string.IsNullOrWhiteSpace(release?.Sha256))
         {
             return new VerificationOutcome(status, Result.NoRecordedHash,
                 Localization.T("VerifyNoRecordedHashFor"));
@@ -175,7 +175,7 @@ public static class VerificationService
         }
 
         // A payload mismatch returns before any companion is checked.
-        if (!string.Equals(actual, release.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(actual, release!.Sha256!.Trim(), StringComparison.OrdinalIgnoreCase))
         {
             return new VerificationOutcome(status, Result.Mismatch,
                 string.Format(Localization.T("VerifyMISMATCHInstalledFileS"), release.Version));
@@ -185,8 +185,8 @@ public static class VerificationService
         // release recorded. A release.json without a list is not a failure -- there is simply no
         // list to check against.
         var releaseDir = Path.GetDirectoryName(livePath)!;
-        // Only listed entries are checked here. Extra files on disk that the list omits are not
-        // detected by this loop, and entries with blank hashes are skipped.
+        // Only listed entries are checked here; entries with blank hashes are skipped. Files on
+        // disk that the list omits or lists blank are caught after the loop.
         foreach (var companion in release.Files ?? new List<ReleaseFileHash>())
         {
             if (string.IsNullOrWhiteSpace(companion.Sha256)) continue;
@@ -218,6 +218,17 @@ public static class VerificationService
                         companion.Name, ex.Message));
             }
         }
+
+        // The lock-file rule of FindCompanionMismatch: once the release records a list, a file
+        // beside the exe with no recorded hash was never checked, so it is not OK. VERSION.txt is
+        // the one the install writes itself.
+        if (RecordsCompanions(release))
+            foreach (var path in CompanionFiles(releaseDir, Path.GetFileName(livePath)))
+                if (RecordedCompanionHash(release, Path.GetFileName(path)) == null
+                    && !string.Equals(Path.GetFileName(path), "VERSION.txt", StringComparison.OrdinalIgnoreCase))
+                    return new VerificationOutcome(status, Result.Mismatch,
+                        string.Format(Localization.T("VerifyMISMATCHTheInstalledFile"),
+                            Path.GetFileName(path), release.Version));
 
         return new VerificationOutcome(status, Result.Verified,
             string.Format(Localization.T("VerifyOKMatchesPublishedV"), release.Version));

@@ -81,6 +81,23 @@ public sealed class MachineStatusTests : IDisposable
     }
 
     [Fact]
+    public async Task A_pin_folder_under_the_PCs_folder_holds_the_snapshot_where_the_reader_looks()
+    {
+        string host = Path.Combine(_tmp, "server");
+        string nas = Path.Combine(host, "share", "_releases");
+        string pin = Path.Combine(host, NasLayout.PcsShareName, Pc);
+        Directory.CreateDirectory(Path.Combine(pin, "config"));
+        File.WriteAllText(Path.Combine(pin, "config", NasLayout.MarkerFile), "");
+        Directory.CreateDirectory(Path.Combine(nas, "_machines", Pc));
+
+        Assert.True(await MachineStatusService.WriteSnapshotAsync(nas, "", Statuses()));
+
+        string own = Path.Combine(pin, "_release", "_machines", Pc, "status.json");
+        Assert.True(File.Exists(own));
+        Assert.Equal(own, NasLayout.NewestStatusFile(nas, Environment.MachineName));
+    }
+
+    [Fact]
     public async Task An_unreachable_NAS_gives_false_and_writes_nothing()
     {
         string nas = Path.Combine(_tmp, "absent", "_releases");

@@ -95,6 +95,17 @@ public class SupportTests
             var bad = SupportService.ReadResult(nas, Host, again.Id)!;
             Assert.False(bad.Ok);
             Assert.StartsWith("1 checked, 1 mismatch", bad.Detail);
+
+            // A release that records its companions: a file beside the exe that the list leaves
+            // out was never checked, so it is not OK either.
+            File.WriteAllText(live, "tool 1.0");
+            string notes = Path.Combine(Path.GetDirectoryName(live)!, "notes.txt");
+            File.WriteAllText(notes, "listed");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(live)!, "helper.cmd"), "side-loaded");
+            status.Releases[0].Files = [new ReleaseFileHash { Name = "notes.txt", Sha256 = VerificationService.ComputeSha256(notes) }];
+            var extra = SupportService.SendRequest(nas, Host, "verify", "");
+            await Run(nas, releases, [status]);
+            Assert.StartsWith("1 checked, 1 mismatch", SupportService.ReadResult(nas, Host, extra.Id)!.Detail);
             SupportConsent.TurnOff();
         }
     }
