@@ -33,7 +33,8 @@ public sealed class AppExplorerForm : Form
         var toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 42, WrapContents = false, Padding = new Padding(12, 6, 12, 6), BackColor = Theme.Page };
         _btnRefresh = new Button { Text = Localization.T("Refresh") };
         Theme.Secondary(_btnRefresh, 80);
-        _btnRefresh.Click += async (_, _) => await LoadAppsAsync();
+        // A scan that throws (a feed that cannot be read) is reported, not left to the message loop.
+        _btnRefresh.Click += async (_, _) => await UiGuard.RunAsync(this, "ui.explorer.refresh", LoadAppsAsync);
 
         _btnOpenFolder = new Button { Text = Localization.T("OpenFolder") };
         Theme.Secondary(_btnOpenFolder, 100);

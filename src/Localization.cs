@@ -634,8 +634,10 @@ public static class Localization
         ["PinMissingStatus"] = "Held: pin {0} is not in the feed",
         ["SelfUpToDate"] = "App Updater {0} — up to date",
         ["SelfUpdateAvailable"] = "Update App Updater to {0}",
-        ["SelfUpdateUnknown"] = "App Updater {0}",
+        // Before SelfUpdateUnknown: a live switch tries the patterns in table order, and the shorter
+        // one would take the staging label into its {0}.
         ["SelfUpdateStaging"] = "App Updater {0} (staging)",
+        ["SelfUpdateUnknown"] = "App Updater {0}",
         ["AppearanceLight"] = "Light",
         ["AppearanceDark"] = "Dark",
         ["PadCaption"] = "Controller",
@@ -1237,8 +1239,8 @@ public static class Localization
         ["PinMissingStatus"] = "Retenue : l'épingle {0} n'est pas dans le flux",
         ["SelfUpToDate"] = "Gestionnaire de mises à jour {0} — à jour",
         ["SelfUpdateAvailable"] = "Mettre à jour le Gestionnaire de mises à jour vers {0}",
-        ["SelfUpdateUnknown"] = "Gestionnaire de mises à jour {0}",
         ["SelfUpdateStaging"] = "Gestionnaire de mises à jour {0} (test)",
+        ["SelfUpdateUnknown"] = "Gestionnaire de mises à jour {0}",
         ["AppearanceLight"] = "Clair",
         ["AppearanceDark"] = "Sombre",
         ["PadCaption"] = "Manette",

@@ -247,6 +247,8 @@ public sealed class MachineManagerForm : Form
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
+            // The previous machine's ticks go, so Save or Install cannot write them into this one.
+            _clbApps.Items.Clear();
             _lblStatus.Text = string.Format(Localization.T("MmReadFail"), _currentMachine, ex.Message); return;
         }
 

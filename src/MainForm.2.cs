@@ -487,7 +487,10 @@ public sealed partial class MainForm : Form
         {
             // The IsDisposed check stops a controller change from rescaling a form that has
             // already closed.
-            PadUi.ActiveChanged += active => { if (!IsDisposed) PadUi.ApplyScale(this, active, 1.3f); };
+            Action<bool> onPad = active => { if (!IsDisposed) PadUi.ApplyScale(this, active, 1.3f); };
+            PadUi.ActiveChanged += onPad;
+            // The event is static: the handler goes on close, as LiveChanged's does.
+            FormClosed += (_, _) => PadUi.ActiveChanged -= onPad;
             PadUi.Start(PadUi.Mode);
             // When the controller is already active after Start, the 1.3 scale is applied here
             // straight away.

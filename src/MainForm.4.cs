@@ -675,7 +675,7 @@ public sealed partial class MainForm : Form
     private void StartMcpKeeper()
     {
         // Homelab link first, then the MCP work: the host makes sure its own server runs,
-        // any other machine checks it from afar.
+        // any other machine checks it from afar. A failure is recorded as the timer's ticks record theirs.
         Task.Run(async () =>
         {
             await HomelabLinkService.RunAsync();
@@ -688,7 +688,7 @@ public sealed partial class MainForm : Form
                 await McpPiMigration.RunAsync();
                 await McpHostService.CheckFromAfarAsync();
             }
-        });
+        }).ContinueWith(t => ServiceHealth.Issue("mcp.timer", t.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
         // Recurring checks every 30 seconds, registered once.
         if (_mcpTimer != null) return;
         _mcpTimer = new System.Windows.Forms.Timer { Interval = 30_000 };

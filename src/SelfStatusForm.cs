@@ -733,15 +733,15 @@ public sealed class SelfStatusForm : Form
                 // The form can be gone by the time this returns.
                 try
                 {
-                    // BeginInvoke throws when the form has no window handle, either not yet shown
-                    // (the first call runs from the constructor) or already closed. The empty
-                    // catch leaves the label as it is then.
+                    // BeginInvoke throws when the form has no window handle, that is once it has
+                    // closed (the first call runs when it is shown). The empty catch leaves the
+                    // label as it is then.
                     if (!IsDisposed)
                         BeginInvoke(new Action(() => awayInfo.Text = text));
                 }
                 catch { }
             });
-            RefreshAwayInfo();
+            Shown += (_, _) => RefreshAwayInfo();
             var linkNow = new Button { Text = Localization.T("SelfStatusLinkDrive") };
             Theme.Secondary(linkNow, 210);
             linkNow.Click += async (_, _) =>

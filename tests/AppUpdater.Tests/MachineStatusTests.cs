@@ -98,6 +98,22 @@ public sealed class MachineStatusTests : IDisposable
     }
 
     [Fact]
+    public void Switching_to_a_machine_whose_app_list_cannot_be_read_keeps_none_of_the_last_machines_ticks()
+    {
+        string nas = Path.Combine(_tmp, "nas", "share", "_releases");
+        foreach (var pc in new[] { "PC-A", "PC-B" })
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(nas, "_machines", pc)).FullName, "entitlements.txt"), "tool\n");
+        using var form = new MachineManagerForm(nas, Statuses());
+        form.SelectForTest("PC-A");
+        Assert.Equal(new[] { "tool" }, form.CheckedIdsForTest());
+
+        // Held open by another writer, PC-B's list cannot be read.
+        using (new FileStream(Path.Combine(nas, "_machines", "PC-B", "entitlements.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            form.SelectForTest("PC-B");
+        Assert.Equal(0, form.AppCountForTest);
+    }
+
+    [Fact]
     public async Task An_unreachable_NAS_gives_false_and_writes_nothing()
     {
         string nas = Path.Combine(_tmp, "absent", "_releases");

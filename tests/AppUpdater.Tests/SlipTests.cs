@@ -237,6 +237,21 @@ public sealed class SlipTests : IDisposable
     }
 
     [Fact]
+    public void App_Explorer_Refresh_on_a_feed_that_cannot_be_read_says_so_and_can_be_pressed_again()
+    {
+        string feed = Directory.CreateDirectory(Path.Combine(_dir, "cut-feed")).FullName;
+        File.WriteAllText(Path.Combine(feed, "manifest.json"), "{\"apps\":[");
+        using var explorer = new AppExplorerForm(feed);
+        _ = explorer.Handle;
+        var refresh = ButtonNamed(explorer, "Refresh");
+
+        var seen = new List<string>();
+        Assert.True(RunWithDialogs(() => Click(refresh), () => seen.Count == 1, box => { seen.Add(box.Text); box.Close(); }), "no message");
+        Assert.Equal(Localization.T("AppUpdaterTitle"), seen[0]);
+        Assert.True(refresh.Enabled);
+    }
+
+    [Fact]
     public void App_Explorer_in_the_sandbox_opens_Bug_reports_and_Machine_Manager_on_the_sandbox()
     {
         string sandbox = Directory.CreateDirectory(Path.Combine(_dir, "sandbox")).FullName;
