@@ -7,14 +7,17 @@ namespace AppUpdater;
 // anything leaves the machine.
 public static class BugReportService
 {
+    private static int _reports;
+
     // Report a problem for app <appId>. NEVER throws: crash handlers and the
     // guards call this on paths that are already failing, where a secondary
     // exception would hide the original fault.
     public static void Report(string nasRoot, string appId, string title, string details)
     {
         // Taken once, before the try, so the share file and the outbox copy carry the same name.
-        // Dashes replace colons, which Windows file names cannot hold.
-        string stamp = DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss");
+        // Dashes replace colons, which Windows file names cannot hold. Milliseconds and this run's
+        // count keep reports raised in the same second from overwriting one another.
+        string stamp = DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss-fff") + "_" + Interlocked.Increment(ref _reports);
         // Masked once here, so either destination receives exactly the same text.
         string body = $"{Mask(title)}\nHost: {Environment.MachineName}\nUTC: {DateTime.UtcNow:O}\n\n{Mask(details)}\n";
         try

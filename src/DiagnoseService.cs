@@ -150,14 +150,15 @@ public static class DiagnoseService
                 UseShellExecute = false, CreateNoWindow = true
             };
             using var proc = Process.Start(psi)!;
-            // Standard output is drained before waiting, so a full pipe cannot keep PowerShell
-            // from exiting.
-            var outp = proc.StandardOutput.ReadToEnd();
+            // Both streams are drained while waiting, so neither a full pipe nor a hung PowerShell
+            // outlasts the wait.
+            var outp = proc.StandardOutput.ReadToEndAsync();
+            proc.StandardError.ReadToEndAsync().Observed();
             // The wait allows the sample length plus 20 s, e.g. 45 s for a 25 s window.
             if (!proc.WaitForExit((seconds + 20) * 1000)) { try { proc.Kill(); } catch { } return -1; }
             // Invariant culture keeps the decimal point independent of this process's locale. Any
             // non-numeric output becomes -1.
-            return double.TryParse(outp.Trim(), System.Globalization.NumberStyles.Float,
+            return double.TryParse(outp.Result.Trim(), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : -1;
         }
         catch { return -1; }
@@ -172,11 +173,12 @@ public static class DiagnoseService
                 "-NoProfile -NonInteractive -Command \"Get-PhysicalDisk | ForEach-Object { '{0}|{1}|{2}GB|{3}' -f $_.FriendlyName,$_.MediaType,[math]::Round($_.Size/1GB),$_.BusType }\"")
             { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
             using var proc = Process.Start(psi)!;
-            var outp = proc.StandardOutput.ReadToEnd();
+            // Read while the wait runs, so a stalled query still ends at the timeout.
+            var outp = proc.StandardOutput.ReadToEndAsync();
             if (!proc.WaitForExit(20000)) { try { proc.Kill(); } catch { } return "timed out"; }
             // PowerShell prints one disk per line. Joining them with "; " keeps the disks field a
             // single JSON string.
-            return outp.Trim().Replace("\r\n", "; ").Replace("\n", "; ");
+            return outp.Result.Trim().Replace("\r\n", "; ").Replace("\n", "; ");
         }
         catch (Exception ex) { return "unavailable: " + ex.Message; }
     }

@@ -48,10 +48,12 @@ public static class NasCredentialService
         "PcGamma_Laptop", "PcDeltaMini", "_releases", "Releases"
     ];
 
-    // Read the saved login, password included.
-    internal static bool TryReadLogin(out string user, out string password)
+    // Read the saved login. Windows hands the secret of a domain password to no application, so
+    // the password is then null: a connection made with it uses the saved one.
+    internal static bool TryReadLogin(out string user, out string? password)
     {
-        user = password = "";
+        user = "";
+        password = null;
         try
         {
             // Only the first target is read, because Save writes it first and gives every target

@@ -13,7 +13,7 @@ public sealed record NasLinkResult(bool Linked, string Letter, string Remote, st
 
 public static class NasLinkService
 {
-        [DllImport("mpr.dll", CharSet = CharSet.Unicode)] private static extern int WNetAddConnection2(ref NetResource netResource, string password, string username, uint flags);
+        [DllImport("mpr.dll", CharSet = CharSet.Unicode)] private static extern int WNetAddConnection2(ref NetResource netResource, string? password, string username, uint flags);
         [DllImport("mpr.dll", CharSet = CharSet.Unicode)] private static extern int WNetGetConnection(string localName, StringBuilder remoteName, ref int length);
         [DllImport("mpr.dll", CharSet = CharSet.Unicode)] private static extern int WNetCancelConnection2(string name, uint flags, bool force);
         private const uint ResourceTypeDisk = 1;
@@ -158,7 +158,7 @@ public static class NasLinkService
             try
             {
                 if (!Applies()) return new NasLinkResult(false, "", "", "", "no own NAS login saved on this PC");
-                if (!NasCredentialService.TryReadLogin(out string user, out string password))
+                if (!NasCredentialService.TryReadLogin(out string user, out string? password))
                     return new NasLinkResult(false, "", "", "", "the saved NAS login could not be read");
                 string share = NasLayout.DefaultShare(Environment.MachineName);
 
@@ -183,7 +183,7 @@ public static class NasLinkService
             catch (Exception ex) { return Report(new NasLinkResult(false, "", "", "", ex.Message)); }
         }
 
-        private static NasLinkResult TryLinkVia(string host, string share, string user, string password)
+        private static NasLinkResult TryLinkVia(string host, string share, string user, string? password)
         {
             try
             {

@@ -565,10 +565,10 @@ ipconfig /flushdns | Out-Null
         Log($"tailscale dns on: after: nas {after.nasOk} logs {after.logsOk}");
         if (LostAccess(before, after)) // the guaranteed fallback: never leave a PC cut off from our own data/logs
         {
-            // The result of this switch-off is only logged. The message returned is the same
-            // whatever it was.
             var backOff = RunElevated(TailscaleDnsOffScript(exe));
             Log($"tailscale dns on: access lost, switched back off (administrator script returned {backOff})");
+            // A failed switch-off leaves DNS on: the marker lets the watchdog try again.
+            if (backOff != 0) { SaveChange(before); return (false, string.Format(Localization.T("NasNameTailscaleDNSStillOn"), NasName, backOff)); }
             return (false, string.Format(Localization.T("NasNameTailscaleDNSAccessLost"), NasName));
         }
         // The marker is written only after the access check has passed. From then on the watchdog

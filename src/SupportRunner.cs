@@ -214,7 +214,7 @@ public static class SupportRunner
                 FileName = exe,
                 UseShellExecute = true,
                 ArgumentList = { "--host-support", pairing, "--viewer", "Obbetec support" }
-            });
+            })?.Dispose();
         }
         catch (Exception ex)
         {

@@ -151,8 +151,9 @@ int CredRead(const wchar *target, uint32_t type, uint32_t flags, CREDENTIALW **o
     int r = find(&t, 0, name, ty);
     free(name);
     if (r < 0) { errno = ERROR_NOT_FOUND; return 0; }
-    /* One block holds the structure, the blob and both strings, so CredFree is a single free. */
-    size_t blob = strlen(t.cols[r][4]) / 2, tl = to_utf16(t.cols[r][0], NULL, 0), ul = to_utf16(t.cols[r][3], NULL, 0);
+    /* One block holds the structure, the blob and both strings, so CredFree is a single free. As on
+     * Windows, the secret of a domain password (type 2) is for the logon only: no blob comes back. */
+    size_t blob = type == 2 ? 0 : strlen(t.cols[r][4]) / 2, tl = to_utf16(t.cols[r][0], NULL, 0), ul = to_utf16(t.cols[r][3], NULL, 0);
     CREDENTIALW *c = calloc(1, sizeof *c + blob + 2 + (tl + ul) * sizeof(wchar));
     c->Type = type;
     c->Persist = atoi(t.cols[r][2]);

@@ -289,6 +289,9 @@ public sealed class BugDropTests : IDisposable
         Assert.StartsWith("Tool crashed\nHost: ", body);
         Assert.Contains("password=<secret>", body);
         Assert.DoesNotContain("hunter2", body);
+        // A second report raised within the same second lands beside the first.
+        BugReportService.Report(_nas, "tool", "Tool crashed again", "");
+        Assert.Equal(2, Directory.GetFiles(appDir, "crash_*.log").Length);
 
         // Held while the NAS was away: a crash file and a bug report, both sent by one flush.
         Assert.True(Outbox.Enqueue("other-app", "crash_2026-01-01_00-00-00.log", "held", _outbox));

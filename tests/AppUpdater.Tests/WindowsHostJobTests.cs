@@ -76,10 +76,12 @@ public class WindowsHostJobTests(StandIns standIns)
         {
             Assert.Equal("anna", NasCredentialService.SavedUser());
             Assert.True(NasCredentialService.TryReadLogin(out var user, out var password));
-            Assert.Equal(("anna", "pässwörd 1"), (user, password));
-            // One credential per name the NAS is reached by.
-            var saved = File.ReadAllLines(standIns.State("credentials.tsv")).Select(l => l.Split('\t')[0]).ToList();
-            Assert.All(NasCredentialService.Targets, t => Assert.Contains(t, saved));
+            // Windows keeps a domain password's secret for the logon: only the name comes back.
+            Assert.Equal(("anna", (string?)null), (user, password));
+            // One credential per name the NAS is reached by, each holding the password.
+            string secret = string.Concat(System.Text.Encoding.Unicode.GetBytes("pässwörd 1").Select(b => b.ToString("x2")));
+            var saved = File.ReadAllLines(standIns.State("credentials.tsv")).Select(l => l.Split('\t')).ToList();
+            Assert.All(NasCredentialService.Targets, t => Assert.Contains(saved, r => r[0] == t && r[4] == secret));
         }
         finally { Assert.Null(NasCredentialService.Remove()); }
         Assert.Null(NasCredentialService.SavedUser());
@@ -127,6 +129,32 @@ public class WindowsHostJobTests(StandIns standIns)
             NasNameService.ResolveForTest = null;
             NasNameService.InternetForTest = null;
             NasNameService.FailSafeFileForTest = null;
+        }
+    }
+
+    [Fact]
+    public void Tailscale_dns_that_cuts_the_NAS_off_and_cannot_be_switched_back_is_reported_and_the_next_watchdog_switches_it_off()
+    {
+        // At home, the NAS share opened before the switch-on and does not after it.
+        var probes = new Queue<(bool, bool)>([(true, true), (false, true)]);
+        NasNameService.LanReachableForTest = () => true;
+        NasNameService.ProbeForTest = () => probes.Count > 0 ? probes.Dequeue() : (false, true);
+        NasNameService.ElevatedForTest = script => script.Contains("--accept-dns=true") ? 0 : -1;   // the switch-off prompt is declined
+        NasNameService.ChangeFileForTest = Path.Combine(TestHome.NewFolder("job"), "change.json");
+        try
+        {
+            Assert.Equal((false, string.Format(Localization.T("NasNameTailscaleDNSStillOn"), NasNameService.NasName, -1)),
+                NasNameService.EnableTailscaleDns());
+            NasNameService.ElevatedForTest = _ => 0;
+            Assert.Equal(Localization.T("NasNameTailscaleDNSAutoReverted"), NasNameService.RevertIfBroken());
+            Assert.False(File.Exists(NasNameService.ChangeFileForTest));
+        }
+        finally
+        {
+            NasNameService.LanReachableForTest = null;
+            NasNameService.ProbeForTest = null;
+            NasNameService.ElevatedForTest = null;
+            NasNameService.ChangeFileForTest = null;
         }
     }
 
