@@ -327,7 +327,7 @@ public static class PadUi
                         // A font changed since the last scaling becomes the new base, so scaling
                         // never compounds on an already scaled font. The base font restored by
                         // turning it off takes the scaled font made before.
-                        if (orig.Scaled is null || !ReferenceEquals(c.Font, orig.Scaled) && !ReferenceEquals(c.Font, orig.Font))
+                        if (orig.Scaled is null || (!ReferenceEquals(c.Font, orig.Scaled) && !ReferenceEquals(c.Font, orig.Font)))
                         {
                             orig.Font = c.Font;
                             orig.Scaled = new Font(orig.Font!.FontFamily, orig.Font.Size * factor, orig.Font.Style);
