@@ -78,13 +78,13 @@ internal static class Program
         // evaluation harness and to pre-compute for another machine; a plain run needs none of it.
         string[] rawArgs = Environment.GetCommandLineArgs();
         // rawArgs still holds the exe path at index 0, so the diagnose target is simply the next
-        // element. For example, "--diagnose-now X 5" uses X with a minimum of 5. A missing or
+        // element. For example, "--diagnose-now X 5" uses X with a 5-second sample. A missing or
         // non-numeric third value falls back to 10.
         int diag = Array.IndexOf(rawArgs, "--diagnose-now");
         if (diag >= 0 && diag + 1 < rawArgs.Length)
         {
-            int diagMinOld = (diag + 2 < rawArgs.Length && int.TryParse(rawArgs[diag + 2], out int m)) ? m : 10;
-            Console.WriteLine(DiagnoseService.RunAsync(rawArgs[diag + 1], diagMinOld).GetAwaiter().GetResult());
+            int sampleSeconds = (diag + 2 < rawArgs.Length && int.TryParse(rawArgs[diag + 2], out int m)) ? m : 10;
+            Console.WriteLine(DiagnoseService.RunAsync(rawArgs[diag + 1], sampleSeconds).GetAwaiter().GetResult());
             return;
         }
         // The headless modes above return before this point, so they run without the run log or
