@@ -127,8 +127,7 @@ public sealed partial class MainForm : Form
             _chips[filter] = chip;
             filterBar.Controls.Add(chip);
         }
-        var btnSelectUpdates = new Button { Text = Localization.T("SelectAllUpdates") };
-        _btnSelectUpdates = btnSelectUpdates;
+        _btnSelectUpdates = new Button { Text = Localization.T("SelectAllUpdates") };
         Theme.Chip(_btnSelectUpdates, false);
         _btnSelectUpdates.Margin = new Padding(16, 1, 8, 0); // hangs away from the chips
         _btnSelectUpdates.Click += (_, _) =>
@@ -139,8 +138,7 @@ public sealed partial class MainForm : Form
             foreach (var s in UpdatableStatuses()) _checkedIds.Add(s.Entry.Id);
             RebuildList(SelectedStatus?.Entry.Id);
         };
-        var btnSelectNone = new Button { Text = Localization.T("ClearChecks") };
-        _btnSelectNone = btnSelectNone;
+        _btnSelectNone = new Button { Text = Localization.T("ClearChecks") };
         Theme.Chip(_btnSelectNone, false);
         _btnSelectNone.Click += (_, _) => { _checkedIds.Clear(); RebuildList(SelectedStatus?.Entry.Id); };
         filterBar.Controls.Add(_btnSelectUpdates);
