@@ -146,7 +146,7 @@ public sealed partial class MainForm : Form
 
         // The command bar: the search box and the action buttons on one row,
         // the filter chips on another.
-        var commandLeft = new FlowLayoutPanel
+        var commandButtons = new FlowLayoutPanel
         {
             Dock = DockStyle.Right, FlowDirection = FlowDirection.RightToLeft, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, BackColor = Color.Transparent
@@ -161,23 +161,23 @@ public sealed partial class MainForm : Form
         _btnUpdateSelected.Click += async (_, _) => await GuardAsync("ui.update", () => UpdateAllAsync(CheckedUpdatable()));
         // With right-to-left flow, the first control added sits rightmost. Update All ends up at
         // the far right and Refresh leftmost.
-        commandLeft.Controls.Add(_btnUpdateAll);
-        commandLeft.Controls.Add(_btnUpdateSelected);
-        commandLeft.Controls.Add(_btnRefresh);
+        commandButtons.Controls.Add(_btnUpdateAll);
+        commandButtons.Controls.Add(_btnUpdateSelected);
+        commandButtons.Controls.Add(_btnRefresh);
 
-        var commandRight = new TableLayoutPanel
+        var commandRow = new TableLayoutPanel
         {
             Dock = DockStyle.Top, Height = Theme.Px(38), ColumnCount = 2, RowCount = 1,
             BackColor = Color.Transparent
         };
         // The percent column takes whatever width the buttons leave, so the search box stretches
         // and the buttons keep their size.
-        commandRight.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        commandRight.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        commandRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        commandRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         // The search box takes the left column; the buttons the right one.
-        commandLeft.Dock = DockStyle.Fill;
-        commandRight.Controls.Add(_txtSearch, 0, 0);
-        commandRight.Controls.Add(commandLeft, 1, 0);
+        commandButtons.Dock = DockStyle.Fill;
+        commandRow.Controls.Add(_txtSearch, 0, 0);
+        commandRow.Controls.Add(commandButtons, 1, 0);
 
         var commandBar = new Panel
         {
@@ -187,7 +187,7 @@ public sealed partial class MainForm : Form
         // Controls docked Top stack in reverse of the order they are added. The command row, added
         // last, sits above the filter chips.
         commandBar.Controls.Add(filterBar);
-        commandBar.Controls.Add(commandRight);
+        commandBar.Controls.Add(commandRow);
         // Called once every chip is registered in _chips.
         UpdateChipCounts();
 
