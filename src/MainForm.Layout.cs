@@ -355,7 +355,7 @@ public sealed partial class MainForm : Form
             if (_selfUpdateClickable) await GuardAsync("ui.selfupdate", SelfUpdateNowAsync);
         };
 
-        var trayActions = new FlowLayoutPanel
+        var headerActions = new FlowLayoutPanel
         {
             Dock = DockStyle.Right, FlowDirection = FlowDirection.RightToLeft, WrapContents = false,
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Color.Transparent,
@@ -374,7 +374,7 @@ public sealed partial class MainForm : Form
         // A sandbox copy cannot uninstall its host's install, so the button is
         // hidden there instead of failing when clicked.
         _btnSelfUninstall.Visible = !AppProfile.IsSandbox;
-        var statusTray = new Button
+        var navStatus = new Button
         {
             AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Height = Theme.Px(26), Margin = new Padding(0, 12, 8, 0), Padding = new Padding(8, 0, 8, 0),
@@ -382,23 +382,23 @@ public sealed partial class MainForm : Form
             ForeColor = Theme.OnAccent, Font = Theme.Ui(8.5f), Cursor = Cursors.Hand,
             TextAlign = ContentAlignment.MiddleCenter,
         };
-        statusTray.FlatAppearance.BorderColor = Theme.OnAccentDim;
-        statusTray.Click += (_, _) => OpenStatusPage(StatusPage.Status);
+        navStatus.FlatAppearance.BorderColor = Theme.OnAccentDim;
+        navStatus.Click += (_, _) => OpenStatusPage(StatusPage.Status);
         // Right-to-left flow puts the self-update button at the far right, with uninstall to its
         // left.
-        trayActions.Controls.Add(_btnSelfUpdate);
-        trayActions.Controls.Add(_btnSelfUninstall);
+        headerActions.Controls.Add(_btnSelfUpdate);
+        headerActions.Controls.Add(_btnSelfUninstall);
         header.Controls.Add(appTitle);
         header.Controls.Add(appTagline);
         header.Controls.Add(_lblRoot);
-        header.Controls.Add(trayActions);
+        header.Controls.Add(headerActions);
 
         // The app's page switcher on the sidebar.
         var navInstaller = new Button { Text = Localization.T("NavUpdates") };
         Theme.NavButton(navInstaller, true);
         Theme.NavButton(_btnInstallApps);
-        Theme.NavButton(statusTray);
-        statusTray.Text = Localization.T("NavStatus");
+        Theme.NavButton(navStatus);
+        navStatus.Text = Localization.T("NavStatus");
         var actionsPanel = new Panel
         {
             Dock = DockStyle.Left, Width = Theme.Px(216), Padding = new Padding(0, 12, 0, 0), BackColor = Theme.Surface
@@ -421,7 +421,7 @@ public sealed partial class MainForm : Form
         actionsPanel.Controls.Add(SideDivider(servicesSidebar));
         actionsPanel.Controls.Add(SideDivider(toolsSidebar));
         actionsPanel.Controls.Add(SideDivider(bugSidebar));
-        actionsPanel.Controls.Add(SideDivider(statusTray));
+        actionsPanel.Controls.Add(SideDivider(navStatus));
         actionsPanel.Controls.Add(SideDivider(_btnInstallApps));
         actionsPanel.Controls.Add(SideDivider(navInstaller, true));
         var navDivider = new Panel { Dock = DockStyle.Left, Width = 1, BackColor = Theme.Line };
