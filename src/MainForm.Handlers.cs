@@ -181,7 +181,7 @@ public sealed partial class MainForm : Form
     /// Fills a fixed-height, top-docked host with the given control and a thin stripe on its left edge,
     /// tinted with the accent when active. Returns the host.
     /// </summary>
-    internal static Panel AddDetailButton(Control c, bool active = false)
+    internal static Panel SidebarHost(Control c, bool active = false)
     {
         c.Dock = DockStyle.Fill;
         // The stripe is added after the filling control so it is docked first and claims the left

@@ -417,13 +417,13 @@ public sealed partial class MainForm : Form
         Theme.NavButton(notesSidebar);
         notesSidebar.Click += (_, _) => OpenReleaseNotes();
         actionsPanel.Controls.Add(new SidebarToggles(IsFixedOnNas("language.txt"), IsFixedOnNas("appearance.txt")));
-        actionsPanel.Controls.Add(SideDivider(notesSidebar));
-        actionsPanel.Controls.Add(SideDivider(servicesSidebar));
-        actionsPanel.Controls.Add(SideDivider(toolsSidebar));
-        actionsPanel.Controls.Add(SideDivider(bugSidebar));
-        actionsPanel.Controls.Add(SideDivider(navStatus));
-        actionsPanel.Controls.Add(SideDivider(_btnInstallApps));
-        actionsPanel.Controls.Add(SideDivider(navInstaller, true));
+        actionsPanel.Controls.Add(SidebarEntry(notesSidebar));
+        actionsPanel.Controls.Add(SidebarEntry(servicesSidebar));
+        actionsPanel.Controls.Add(SidebarEntry(toolsSidebar));
+        actionsPanel.Controls.Add(SidebarEntry(bugSidebar));
+        actionsPanel.Controls.Add(SidebarEntry(navStatus));
+        actionsPanel.Controls.Add(SidebarEntry(_btnInstallApps));
+        actionsPanel.Controls.Add(SidebarEntry(navInstaller, true));
         var navDivider = new Panel { Dock = DockStyle.Left, Width = 1, BackColor = Theme.Line };
 
         var appHost = new Panel

@@ -238,7 +238,7 @@ public sealed partial class MainForm : Form
         NasConfig.Read(ReleasesRootOverride ?? RemoteReleasesService.NasReleasesRoot, Environment.MachineName, fileName) is not null;
 
     /// <summary>A sidebar entry: the control in a top-docked host with the accent stripe when active.</summary>
-    private static Control SideDivider(Control c, bool active = false) => AddDetailButton(c, active);
+    private static Control SidebarEntry(Control c, bool active = false) => SidebarHost(c, active);
 
     /// <summary>
     /// A band above the list, shown only when this copy runs straight from the release feed, with
