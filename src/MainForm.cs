@@ -30,7 +30,7 @@ public sealed partial class MainForm : Form
     private readonly Dictionary<ListFilter, Button> _chips = new();
     private Label _lblEmpty;
     private Label _lblAppName;
-    private List<( AppStatus Status, long? LocalKb, long? LiveKb )>? _rows;
+    private List<(AppStatus Status, long? InstalledKb, long? ReleaseKb)>? _rows;
     private List<AppStatus>? _shown;              // The filter list → list row order.
     private Dictionary<string, string> _skipped = [];
     // App ids checked for the update batch, independent of list selection.
