@@ -15,7 +15,7 @@ public sealed partial class MainForm : Form
         if (InvokeRequired)
         {
             // Queued rather than invoked, so a background caller never waits on the UI thread.
-            BeginInvokeIfAlive(new Action(() => ShowSupportBanner(text)));
+            BeginInvokeIfAlive(() => ShowSupportBanner(text));
             return;
         }
         if (text is null)
@@ -226,8 +226,7 @@ public sealed partial class MainForm : Form
         string outcome;
         try
         {
-            var syncTask = RemoteReleasesService.SyncReleasesToNasAsync(localRoot, RemoteReleasesService.NasReleasesRoot);
-            outcome = await syncTask;
+            outcome = await RemoteReleasesService.SyncReleasesToNasAsync(localRoot, RemoteReleasesService.NasReleasesRoot);
             // Set only when the sync call returns without throwing.
             _lastNasSyncUtc = DateTime.UtcNow;
         }
@@ -238,8 +237,6 @@ public sealed partial class MainForm : Form
             outcome = "failed - " + ex.Message;
         }
 
-        var msg2 = "NAS: " + outcome;
-
         // The form may have closed during the sync. Its controls are not touched, and the raw
         // outcome is returned.
         if (!headless && IsDisposed) return outcome;
@@ -247,7 +244,7 @@ public sealed partial class MainForm : Form
         if (headless)
         {
             Console.WriteLine("Sync complete.");
-            Console.WriteLine(msg2);
+            Console.WriteLine("NAS: " + outcome);
             return outcome;
         }
 

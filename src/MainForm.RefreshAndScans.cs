@@ -54,10 +54,9 @@ public sealed partial class MainForm : Form
         // GitHubMirror is always false here. Other non-LocalDev kinds and overridden dev roots
         // count as reachable without a probe. Only merged dev mode asks MergeFromNasAsync, which
         // also merges into loadedStatuses.
-        bool nasReachable = _rootKind != RootKind.GitHubMirror
+        _nasReachable = _rootKind != RootKind.GitHubMirror
             && (_rootKind != RootKind.LocalDev || ReleasesRootOverride is not null
                 || await MergeFromNasAsync(loadedStatuses));
-        _nasReachable = nasReachable;
 
         // Size every row on the thread pool — every app, not just the rows in view. The work
         // happens once here and is kept on the row below, so scrolling can never trigger
