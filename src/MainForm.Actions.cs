@@ -529,8 +529,8 @@ public sealed partial class MainForm : Form
                 LocalInstallService.SaveOverride(status.Entry.Id, liveExe);
                 status.LocalOverridePath = liveExe;
 
-                var releasedExe = ManifestService.ResolveLiveExePath(_releasesRoot!, status);
-                var ok = await TryInstallWithRetryAsync(status, release, releasedExe, false, false, null);
+                var livePath = ManifestService.ResolveLiveExePath(_releasesRoot!, status);
+                var ok = await TryInstallWithRetryAsync(status, release, livePath, false, false, null);
                 results.Add(ok
                     ? string.Format(Localization.T("InstalledVersionResult"), status.Entry.DisplayName, release.Version)
                     : string.Format(Localization.T("FailedSeePreviousError"), status.Entry.DisplayName));

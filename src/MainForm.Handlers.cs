@@ -455,8 +455,8 @@ public sealed partial class MainForm : Form
         // launch.
         if (StartupGuard.PreviousStartFailed)
             return;
-        var warning = await Task.Run(NasNameService.ShouldOfferAtStartup);
-        if (!warning) return;
+        var shouldOffer = await Task.Run(NasNameService.ShouldOfferAtStartup);
+        if (!shouldOffer) return;
         BeginInvokeIfAlive(async () => await UiGuard.RunAsync(this, "nasname.guided", async () =>
         {
             var message = await NasNameService.RunGuidedAsync(this);

@@ -73,9 +73,9 @@ public sealed partial class MainForm : Form
             if (latest == null) continue;
             try
             {
-                string? backupWarning = UpdateService.InstallVersion(
+                string? installWarning = UpdateService.InstallVersion(
                     _releasesRoot, status, latest, progress: null, probeIfNoDestination: false);
-                if (backupWarning != null) Console.WriteLine($"boot-check: {status.Entry.Name}: {backupWarning}");
+                if (installWarning != null) Console.WriteLine($"boot-check: {status.Entry.Name}: {installWarning}");
                 ShortcutService.CreateDesktopShortcut(
                     status.Entry,
                     ManifestService.ResolveLiveExePath(_releasesRoot, status),
