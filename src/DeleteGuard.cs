@@ -59,14 +59,14 @@ internal static class DesktopVersionCleanup
                 if (Directory.EnumerateFiles(desktop, "*.exe").Any(p => !string.Equals(Path.GetFileName(p), "AppUpdater.exe", StringComparison.OrdinalIgnoreCase))) continue;
                 foreach (string name in new[] { "VERSION.txt", "VERSIONS.txt" })
                 {
-                    string contract = Path.Combine(desktop, name);
+                    string versionFile = Path.Combine(desktop, name);
                     // Skips reparse points, files over 128 bytes, and text that Version.TryParse
                     // rejects. It needs two to four numeric parts, so "1.2.3" passes but "1" and
                     // "v1.2" do not.
-                    if (!File.Exists(contract) || (File.GetAttributes(contract) & FileAttributes.ReparsePoint) != 0 || new FileInfo(contract).Length > 128 || !Version.TryParse(File.ReadAllText(contract).Trim(), out _)) continue;
+                    if (!File.Exists(versionFile) || (File.GetAttributes(versionFile) & FileAttributes.ReparsePoint) != 0 || new FileInfo(versionFile).Length > 128 || !Version.TryParse(File.ReadAllText(versionFile).Trim(), out _)) continue;
                     // Goes to the Recycle Bin rather than a permanent delete. OnlyErrorDialogs can
                     // still show a dialog if the delete fails.
-                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(contract, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(versionFile, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
                 }
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
