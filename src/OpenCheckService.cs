@@ -204,14 +204,14 @@ public static class OpenCheckService
         {
             // A non-null result is a message. Throwing it routes the failure through the same
             // health report below.
-            var gate = await MainForm.EnsureReleaseFileAvailableAsync(status, release);
-            if (gate != null) throw new FileNotFoundException(gate);
+            var fetchError = await MainForm.EnsureReleaseFileAvailableAsync(status, release);
+            if (fetchError != null) throw new FileNotFoundException(fetchError);
             // InstallVersion is synchronous, so it runs off the calling thread while progress is
             // still reported.
-            var clickInstallDir = await Task.Run(() =>
+            var note = await Task.Run(() =>
                 UpdateService.InstallVersion(root, status, release, progress));
             ServiceHealth.Ok("install", $"{name} {release.Version} (opened from its icon)");
-            return clickInstallDir;
+            return note;
         }
         catch (Exception ex)
         {
@@ -312,13 +312,13 @@ public static class OpenCheckService
 
     internal static async Task<Found?> FindAsync(string id)
     {
-        var override_ = MainForm.ReleasesRootOverride ?? RemoteReleasesService.NasReleasesRoot;
+        var nasRoot = MainForm.ReleasesRootOverride ?? RemoteReleasesService.NasReleasesRoot;
         // Localization, theme and entitlements load in parallel from the override root, or the NAS
         // root, before the release root is resolved.
         await Task.WhenAll(
-            Localization.InitializeAsync(override_, Environment.MachineName),
-            Theme.InitializeAsync(override_, Environment.MachineName),
-            Entitlements.InitializeAsync(override_, Environment.MachineName));
+            Localization.InitializeAsync(nasRoot, Environment.MachineName),
+            Theme.InitializeAsync(nasRoot, Environment.MachineName),
+            Entitlements.InitializeAsync(nasRoot, Environment.MachineName));
         var (root, kind) = await MainForm.ResolveReleasesRootAsync();
         if (root == null) return null;
         var statuses = ManifestService.LoadAppStatuses(root, kind == MainForm.RootKind.LocalDev);
