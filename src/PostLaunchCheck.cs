@@ -40,9 +40,9 @@ public static class PostLaunchCheck
             List<(string Path, string Target)> targets = [];
             // Desktops are deduplicated case-insensitively, so one folder listed twice cannot
             // produce duplicate findings.
-            foreach (string cap in ShortcutService.DesktopsToSearch().Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (string desktop in ShortcutService.DesktopsToSearch().Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                foreach (string link in ShortcutService.LinksIncludingFolders(cap))
+                foreach (string link in ShortcutService.LinksIncludingFolders(desktop))
                 {
                     using ShellLink? s = ShellLink.Open(link, out _);
                     if (s != null)
