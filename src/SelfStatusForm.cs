@@ -249,12 +249,12 @@ public sealed class SelfStatusForm : Form
         _sizes.ResumeLayout();
         // First throws if no check carries this source name. The probes must always return one
         // "NAS" and one "GitHub" entry, healthy or not.
-        var ms = checks.First(c => c.Source == "NAS");
+        var nasCheck = checks.First(c => c.Source == "NAS");
         var ghCheck = checks.First(c => c.Source == "GitHub");
 
         // Away from home with the drive gone is normal, not a broken install:
         // say so, and show what makes it reconnect (Tailscale + EnsureLinked).
-        bool nasDown = ms.State is HealthState.Broken or HealthState.Issue;
+        bool nasDown = nasCheck.State is HealthState.Broken or HealthState.Issue;
         // "Away" needs the NAS to be down and either the simulation switch set or a machine other
         // than the publisher PC.
         bool away = nasDown && (RemoteReleasesService.SimulateAway || !NasLayout.IsPublisherPc());
@@ -275,13 +275,13 @@ public sealed class SelfStatusForm : Form
                 // Check both the shared logs root and this app's own log folder.
                 var ownLogs = NasLayout.AppLogDir(root, "appupdater", Environment.MachineName);
                 var rootThere = FolderThere(logsFolder);
-                var ownThereNow = FolderThere(ownLogs);
-                await Task.WhenAll(rootThere, ownThereNow);
+                var ownLogsThere = FolderThere(ownLogs);
+                await Task.WhenAll(rootThere, ownLogsThere);
                 // Either folder is enough for the logs row to show as present.
-                logsThere = rootThere.Result || ownThereNow.Result;
+                logsThere = rootThere.Result || ownLogsThere.Result;
                 // If only this app's own log folder answered, show that path. The row then names
                 // the folder that was actually found.
-                if (!rootThere.Result && ownThereNow.Result) logsFolder = ownLogs;
+                if (!rootThere.Result && ownLogsThere.Result) logsFolder = ownLogs;
             }
         }
         catch (Exception ex)
@@ -380,7 +380,7 @@ public sealed class SelfStatusForm : Form
     {
         var rows = new List<(HealthState, string, string)>();
         string? exe = Environment.ProcessPath;
-        long installBytes = 0, fastBytes = 0;
+        long installBytes = 0, extraBytes = 0;
         if (!string.IsNullOrEmpty(exe) && File.Exists(exe))
         {
             // A file path that exists always has a parent folder, so the null-forgiving operator
@@ -404,12 +404,12 @@ public sealed class SelfStatusForm : Form
         else rows.Add((HealthState.Issue, Localization.T("SizeData"),
             Localization.T("SizeNoSecondDrive")));
         // Leftover copies in the legacy data folders - count and name them.
-        long fallbackOnly = DataDir.LegacyRoots.Where(Directory.Exists).Sum(FolderSize);
-        if (fallbackOnly > 0)
+        long legacyBytes = DataDir.LegacyRoots.Where(Directory.Exists).Sum(FolderSize);
+        if (legacyBytes > 0)
         {
-            installBytes += fallbackOnly;
+            installBytes += legacyBytes;
             rows.Add((HealthState.Issue, Localization.T("SizeLegacy"),
-                $"{Mb(fallbackOnly)}  ·  {string.Join(", ", DataDir.LegacyRoots.Where(Directory.Exists))}"));
+                $"{Mb(legacyBytes)}  ·  {string.Join(", ", DataDir.LegacyRoots.Where(Directory.Exists))}"));
         }
         // Only a local releases root is measured - a UNC share is left out.
         if (_releasesRoot != null && !_releasesRoot.StartsWith(@"\\", StringComparison.Ordinal))
@@ -417,9 +417,9 @@ public sealed class SelfStatusForm : Form
             var svcDir = Path.Combine(_releasesRoot, "appupdater");
             if (Directory.Exists(svcDir))
             {
-                long nasBytes = FolderSize(svcDir);
-                fastBytes += nasBytes;
-                rows.Add((HealthState.Ok, Localization.T("SizeHistory"), $"{Mb(nasBytes)}  ·  {svcDir}"));
+                long historyBytes = FolderSize(svcDir);
+                extraBytes += historyBytes;
+                rows.Add((HealthState.Ok, Localization.T("SizeHistory"), $"{Mb(historyBytes)}  ·  {svcDir}"));
             }
         }
         // Total covers only what sits on this machine's own disk: install folder, data folder and
@@ -436,7 +436,7 @@ public sealed class SelfStatusForm : Form
             var desktop = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(shared)!)!,
                 "Microsoft.WindowsDesktop.App", version);
             long runtimeBytes = FolderSize(shared) + (Directory.Exists(desktop) ? FolderSize(desktop) : 0);
-            fastBytes += runtimeBytes;
+            extraBytes += runtimeBytes;
             rows.Add((HealthState.Ok, Localization.T("SizeRuntime"),
                 $"{Mb(runtimeBytes)}  ·  .NET {version} - {Localization.T("SizeRuntimeNote")}"));
         }
@@ -446,7 +446,7 @@ public sealed class SelfStatusForm : Form
         }
         // Full adds the local release history and the runtime to Total. Example: 50 MB install +
         // 10 MB data + 70 MB runtime gives Total "60.0 MB" and Full "130.0 MB".
-        rows.Insert(0, (HealthState.Ok, Localization.T("SizeFull"), Mb(installBytes + fastBytes)));
+        rows.Insert(0, (HealthState.Ok, Localization.T("SizeFull"), Mb(installBytes + extraBytes)));
         return rows;
     }
 
