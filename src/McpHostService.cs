@@ -154,7 +154,7 @@ public static class McpHostService
     /// Where another machine leaves its restart request: the NAS, the one folder every
     /// machine on the LAN can reach.
     private static string RequestPath(string host) =>
-        Path.Combine(RemoteReleasesService.NasReleasesRoot, "_machines", MachineStatusService.SafeHostname(host), RequestFile);
+        Path.Combine(RemoteReleasesService.NasReleasesRoot, SupportService.MachinesDir, MachineStatusService.SafeHostname(host), RequestFile);
     private const string RequestFile = "mcp-restart-request.json";
     private static readonly TimeSpan RequestCooldown = TimeSpan.FromMinutes(10);
     private static DateTime _lastRequestUtc = DateTime.MinValue;
