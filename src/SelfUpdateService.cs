@@ -303,7 +303,7 @@ public static class SelfUpdateService
     /// <summary>
     /// This is a raw string literal with no interpolation, so every $, brace and quote reaches
     /// PowerShell unchanged. The script's parameter order is the contract with the ArgumentList
-    /// built in BuildSelfUpdateAndExit.
+    /// built in BeginSelfUpdateAndExit.
     /// </summary>
     private static string BuildScript()
     {
