@@ -261,7 +261,7 @@ public static class BugDropService
         string? queue = Outbox.BugRoot(outboxBase);
         string? dir = null;
         string? parent = null;
-        bool revive = false;
+        bool queued = false;
         try
         {
             if (nasRoot is not null)
@@ -278,7 +278,7 @@ public static class BugDropService
             string? cand = queue is null ? null : Path.Combine(queue, reportId!);
             // An addition to a copy still in the outbox travels with it on the next flush, so the
             // result is Queued, not Sent.
-            if (cand is not null && Directory.Exists(cand)) { dir = cand; revive = true; }
+            if (cand is not null && Directory.Exists(cand)) { dir = cand; queued = true; }
         }
         if (dir is null) return new BugDropOutcome(BugDropResult.Failed, null, new List<string>(), "BugMoreMissing");
         try
@@ -301,7 +301,7 @@ public static class BugDropService
             var added = WriteStaged(extra, "extra", note!, files, use.Videos, use.Bytes, true,
                                     new DayCheck(Roots(parent, queue), true));
             // The report's own id replaces the addition folder name that WriteStaged returned.
-            return added with { Result = revive ? BugDropResult.Queued : BugDropResult.Sent, ReportId = reportId };
+            return added with { Result = queued ? BugDropResult.Queued : BugDropResult.Sent, ReportId = reportId };
         }
         catch (DayLimitException lim)
         {
@@ -592,13 +592,13 @@ public static class BugDropService
             if (recorded.Any(s => s.Flags.Any(f => f.Contains("script-like", StringComparison.Ordinal))))
                 notesCopy.Add("FLAGGED: an SVG contains script-like content (stored as inert text)");
             // Only the FLAGS go into the report's header.
-            var heard = notesCopy.Where(n => n.StartsWith("FLAGGED", StringComparison.Ordinal)).ToList();
+            var flaggedNotes = notesCopy.Where(n => n.StartsWith("FLAGGED", StringComparison.Ordinal)).ToList();
 
             // An addition is written as notes.txt, never report.txt, so it cannot be
             // taken for the report itself.
             string entryFile = isExtra ? "notes.txt" : "report.txt";
             string reportTxt = BuildReportText(appLabel, clean,
-                recorded.Select(s => s.Stored).ToList(), notes, heard, isExtra);
+                recorded.Select(s => s.Stored).ToList(), notes, flaggedNotes, isExtra);
             // UTF-8 with a byte-order mark. textSha256 below hashes the bytes as written, BOM
             // included, and ValidateRound re-hashes the same bytes.
             File.WriteAllText(Path.Combine(dir, entryFile), reportTxt, new System.Text.UTF8Encoding(true));
@@ -611,7 +611,7 @@ public static class BugDropService
                 kind = isExtra ? "extra" : "report",
                 textFile = entryFile,
                 textSha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(dir, entryFile)))),
-                flagged = heard.Count > 0,
+                flagged = flaggedNotes.Count > 0,
                 files = recorded,
                 refused = notes,
             };
@@ -1201,7 +1201,7 @@ public static class BugDropService
                     }
                 }
                 catch { }
-            var roots = new List<(string Root, DateTime? Cutoff, bool Queued)>();
+            var roots = new List<(string Root, DateTime? Cutoff, bool RejectedOnly)>();
             string? queue = Outbox.BugRoot(outboxBase);
             // Without a NAS, the outbox is pruned on the local clock. With a NAS whose clock could
             // be read, only rejected entries are pruned, on the share's cutoff. Otherwise the
@@ -1233,7 +1233,7 @@ public static class BugDropService
             }
             // This PC's folder shows up again in the allPcs listing, so paths are de-duplicated
             // case-insensitively.
-            foreach (var (root, origin, alreadyReset) in roots.DistinctBy(r => r.Root, StringComparer.OrdinalIgnoreCase))
+            foreach (var (root, rootCutoff, rejectedOnly) in roots.DistinctBy(r => r.Root, StringComparer.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -1243,7 +1243,7 @@ public static class BugDropService
                         Console.Error.WriteLine("bug reports not cleaned: " + root + " is a link");
                         continue;
                     }
-                    if (origin is null)
+                    if (rootCutoff is null)
                     {
                         Console.Error.WriteLine("bug reports not cleaned in " + root + ": the NAS clock could not be read");
                         continue;
@@ -1252,10 +1252,10 @@ public static class BugDropService
                     {
                         // While the NAS is there, only reports set aside as
                         // rejected are cleaned from the outbox.
-                        if (alreadyReset && !Path.GetFileName(d).StartsWith(".rejected-", StringComparison.Ordinal)) continue;
+                        if (rejectedOnly && !Path.GetFileName(d).StartsWith(".rejected-", StringComparison.Ordinal)) continue;
                         DateTime? last = LastActivity(d);
                         // A report with no usable time is never deleted.
-                        if (last is null || last >= origin) continue;
+                        if (last is null || last >= rootCutoff) continue;
                         // A report that holds a link is left alone: deleting it
                         // could reach through the link.
                         if (IsLink(d) || HasLink(d))
