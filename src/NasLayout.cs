@@ -88,7 +88,7 @@ public static class NasLayout
 	}
 
 	/// <summary>Current folder name for an application inside the app logs folder.</summary>
-	public static string NormalizeAppId(string appId) => AppIds.TryGetValue(appId, out string? nn) ? nn : appId;
+	public static string NormalizeAppId(string appId) => AppIds.TryGetValue(appId, out string? current) ? current : appId;
 
 	public static string NewLogsRoot(string nasRoot) => Path.Combine(HostRoot(nasRoot), LogsShareName);
 
@@ -389,13 +389,13 @@ public static class NasLayout
 	{
 		var behind = new List<string>();
 		var json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-		ManifestFile? org = JsonSerializer.Deserialize<ManifestFile>(File.ReadAllText(Path.Combine(ownRoot, "manifest.json")), json);
+		ManifestFile? own = JsonSerializer.Deserialize<ManifestFile>(File.ReadAllText(Path.Combine(ownRoot, "manifest.json")), json);
 		ManifestFile? loc = JsonSerializer.Deserialize<ManifestFile>(File.ReadAllText(Path.Combine(localReleasesRoot, "manifest.json")), json);
 		// A manifest that deserializes to null yields an empty list, which reads as "not behind".
-		if (org == null || loc == null) { return behind; }
+		if (own == null || loc == null) { return behind; }
 		// Only apps in both manifests are compared. An app that only the local manifest has is
 		// never reported.
-		foreach (AppEntry app in org.Apps)
+		foreach (AppEntry app in own.Apps)
 		{
 			AppEntry? l = loc.Apps.FirstOrDefault(a => string.Equals(a.Id, app.Id, StringComparison.OrdinalIgnoreCase));
 			if (l == null) { continue; }
