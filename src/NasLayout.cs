@@ -399,8 +399,8 @@ public static class NasLayout
 		{
 			AppEntry? l = loc.Apps.FirstOrDefault(a => string.Equals(a.Id, app.Id, StringComparison.OrdinalIgnoreCase));
 			if (l == null) { continue; }
-			Version? localTop = OwnMax(localReleasesRoot, l.ReleasesDir, json);
-			Version? ownTop = OwnMax(ownRoot, app.ReleasesDir, json);
+			Version? localTop = MaxVersion(localReleasesRoot, l.ReleasesDir, json);
+			Version? ownTop = MaxVersion(ownRoot, app.ReleasesDir, json);
 			// For example, local 1.4.0 against feed 1.3.2 adds "id 1.4.0 (feed has 1.3.2)". A feed
 			// with no parseable release adds "(feed has none)".
 			if (localTop != null && (ownTop == null || ownTop < localTop))
@@ -413,7 +413,7 @@ public static class NasLayout
 
 	public static string ShareDir(string nasRoot, string host) => PcDir(HostRoot(nasRoot), MachineShare(nasRoot, host));
 
-	private static Version? OwnMax(string root, string dir, JsonSerializerOptions json)
+	private static Version? MaxVersion(string root, string dir, JsonSerializerOptions json)
 	{
 		string rel = Path.Combine(root, dir, "releases.json");
 		if (!File.Exists(rel)) { return null; }
