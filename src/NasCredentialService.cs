@@ -140,19 +140,19 @@ public static class NasCredentialService
     {
         try
         {
-            var gone = new List<string>();
+            var failed = new List<string>();
             foreach (var target in Targets)
                 if (!CredDelete(target, CredTypeDomainPassword, 0))
                 {
                     int err = Marshal.GetLastWin32Error();
                     // Deletion goes on through every target, so one failure does not leave the
                     // others in place.
-                    if (err != 1168) gone.Add($"{target} (error {err})"); // 1168 = not found
+                    if (err != 1168) failed.Add($"{target} (error {err})"); // 1168 = not found
                 }
             // Connections are dropped even when some deletes failed, so no mapping keeps using a
             // login that was removed.
             DropConnections();
-            return gone.Count == 0 ? null : "Windows could not remove the login for: " + string.Join(", ", gone);
+            return failed.Count == 0 ? null : "Windows could not remove the login for: " + string.Join(", ", failed);
         }
         catch (Exception e) { return e.Message; }
     }
