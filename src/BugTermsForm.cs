@@ -60,7 +60,7 @@ public sealed class BugTermsForm : Form
         Theme.Secondary(btnFull, 230);
         // The full terms open as a nested modal owned by this dialog and are disposed when it
         // closes.
-        btnFull.Click += (_, _) => { using var full = new SupportConsentForm("", fromModuleInfo: true); full.ShowDialog(this); };
+        btnFull.Click += (_, _) => { using var full = new SupportConsentForm("", readOnly: true); full.ShowDialog(this); };
 
         if (readOnly)
         {

@@ -2,10 +2,10 @@ namespace AppUpdater;
 
 // The remote-support agreement and its decision: turn support on (which pins the administrator's
 // key the consent was given to), no thanks, or decide later. Closing the window records nothing.
-// fromModuleInfo shows the same agreement to read only, with a Close button.
+// readOnly shows the same agreement to read only, with a Close button.
 public sealed class SupportConsentForm : Form
 {
-    public SupportConsentForm(string adminKey, bool fromModuleInfo)
+    public SupportConsentForm(string adminKey, bool readOnly)
     {
         Text = Localization.T("ConsentRemoteSupport");
         StartPosition = FormStartPosition.CenterParent;
@@ -17,7 +17,7 @@ public sealed class SupportConsentForm : Form
         var title = new Label
         {
             Dock = DockStyle.Top, AutoSize = false, Height = 64, Padding = new Padding(16, 12, 16, 0),
-            Text = Localization.T(fromModuleInfo ? "ConsentRemoteSupport" : "ConsentAllowObbetecSupportTo"),
+            Text = Localization.T(readOnly ? "ConsentRemoteSupport" : "ConsentAllowObbetecSupportTo"),
             Font = Theme.Heading(12), ForeColor = Theme.Text
         };
 
@@ -39,7 +39,7 @@ public sealed class SupportConsentForm : Form
             Padding = new Padding(16, 8, 16, 12), BackColor = Theme.Page
         };
 
-        if (fromModuleInfo)
+        if (readOnly)
         {
             var close = new Button { Text = Localization.T("ConsentClose"), DialogResult = DialogResult.OK };
             Theme.Secondary(close, 120);
