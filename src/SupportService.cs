@@ -91,7 +91,7 @@ public static class SupportService
                     installed = s.InstalledVersion,
                     latest = s.LatestRelease?.Version,
                     upToDate = !s.UpdateAvailable && !s.LiveExeMissing,
-                    problem = s.LiveExeMissing && s.LocalOverridePath != null ? "exe missing" : (string?)null
+                    problem = s.LiveExeMissing && s.LocalOverridePath != null ? "exe missing" : null
                 })
             };
             // Write to a temp file, then rename it over report.json, so the dashboard reads either
