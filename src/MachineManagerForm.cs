@@ -143,19 +143,19 @@ public sealed class MachineManagerForm : Form
         mid.Controls.Add(hint);
 
         // Selected app's name, above the pin controls.
-        var int296 = Theme.Px(296);
-        _lblSelectedApp = new Label { Text = Localization.T("MmSelectApp"), AutoSize = false, AutoEllipsis = true, Left = Theme.Px(12), Top = Theme.Px(12), Width = int296, Height = Theme.Px(24), Font = Theme.Ui(9.5f, FontStyle.Bold) };
+        var pinWidth = Theme.Px(296);
+        _lblSelectedApp = new Label { Text = Localization.T("MmSelectApp"), AutoSize = false, AutoEllipsis = true, Left = Theme.Px(12), Top = Theme.Px(12), Width = pinWidth, Height = Theme.Px(24), Font = Theme.Ui(9.5f, FontStyle.Bold) };
 
         var lblV = new Label { Text = Localization.T("MmPinTo"), AutoSize = true, Left = Theme.Px(12), Top = Theme.Px(44) };
-        _cmbVersion = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Left = Theme.Px(12), Top = Theme.Px(66), Width = int296 };
-        _lblCurrentPin = new Label { Text = "", AutoSize = false, AutoEllipsis = true, Left = Theme.Px(12), Top = Theme.Px(98), Width = int296, Height = Theme.Px(20), ForeColor = Theme.TextDim, Font = Theme.Ui(8.5f) };
+        _cmbVersion = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Left = Theme.Px(12), Top = Theme.Px(66), Width = pinWidth };
+        _lblCurrentPin = new Label { Text = "", AutoSize = false, AutoEllipsis = true, Left = Theme.Px(12), Top = Theme.Px(98), Width = pinWidth, Height = Theme.Px(20), ForeColor = Theme.TextDim, Font = Theme.Ui(8.5f) };
         _btnSetPin = new Button { Text = Localization.T("MmPinBtn") };
-        Theme.Primary(_btnSetPin, int296);
-        _btnSetPin.AutoSize = false; _btnSetPin.SetBounds(Theme.Px(12), Theme.Px(126), int296, Theme.Px(34));
+        Theme.Primary(_btnSetPin, pinWidth);
+        _btnSetPin.AutoSize = false; _btnSetPin.SetBounds(Theme.Px(12), Theme.Px(126), pinWidth, Theme.Px(34));
         _btnSetPin.Click += (_, _) => SetPin();
         _btnClearPin = new Button { Text = Localization.T("MmClearPinBtn") };
-        Theme.Secondary(_btnClearPin, int296);
-        _btnClearPin.AutoSize = false; _btnClearPin.SetBounds(Theme.Px(12), Theme.Px(168), int296, Theme.Px(34));
+        Theme.Secondary(_btnClearPin, pinWidth);
+        _btnClearPin.AutoSize = false; _btnClearPin.SetBounds(Theme.Px(12), Theme.Px(168), pinWidth, Theme.Px(34));
         _btnClearPin.Click += (_, _) => ClearPin();
 
         right.Controls.AddRange(new Control[] { _lblSelectedApp, lblV, _cmbVersion, _lblCurrentPin, _btnSetPin, _btnClearPin });
