@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace AppUpdater;
 
 /// <summary>
-/// Manages the allowlist files on the NAS that scope each app's auto-update (Fix 27) - the same
+/// Manages the allowlist files on the NAS that scope each app's auto-update - the same
 /// files ApplyMachineList reads.
 /// </summary>
 public sealed class MachineManagerForm : Form
@@ -53,7 +53,7 @@ public sealed class MachineManagerForm : Form
         if (!_linuxFeeds.TryGetValue(machine, out var feed)) return _allApps;
         // Built once per feed per open dialog - every click (machine switch, TickWhere, LoadMachine,
         // RowText) used to re-read manifest.json and every releases.json off the NAS synchronously on
-        // the UI thread; concurrency audit P1-23. A dialog reopened later re-reads, so a freshly
+        // the UI thread. A dialog reopened later re-reads, so a freshly
         // published desk release still appears on the next open.
         if (_linuxApps.TryGetValue(machine, out var cached)) return cached;
         var apps = new List<AppStatus>();
@@ -86,7 +86,7 @@ public sealed class MachineManagerForm : Form
     private HashSet<string> _machineNames = new();
 
     // The units' own last report (_machines/<host>/status.json, written by each agent).
-    // A URL-deployed unit reports too, which is how it answers here (AU-012, site commitment 4).
+    // A URL-deployed unit reports too, which is how it answers here.
     private Dictionary<string, string?> _installed = new(StringComparer.OrdinalIgnoreCase);
 
     public MachineManagerForm(string nasRoot, List<AppStatus> allApps)
@@ -126,7 +126,7 @@ public sealed class MachineManagerForm : Form
         var mid = new Panel { Dock = DockStyle.Fill };
         var right = new Panel { Dock = DockStyle.Right, Width = Theme.Px(320), BackColor = Theme.Page };
 
-        // FB-09: ALWAYS visible, one line above the list.
+        // ALWAYS visible, one line above the list.
         var hint = new Label { Text = Localization.T("MmHint"), Dock = DockStyle.Top, Height = 24, Padding = new Padding(8, 4, 0, 0), ForeColor = Theme.TextDim, Font = Theme.Ui(8.5f) };
 
         var selBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Padding = new Padding(6, 4, 6, 4), BackColor = Theme.Page };
@@ -390,7 +390,7 @@ public sealed class MachineManagerForm : Form
         if (IsLinux(machine)) { if (SaveEntitlements()) _lblStatus.Text = string.Format(Localization.T("MmLinuxSaved"), machine); return; }
 
         // A ticked row can equally already be installed and simply be checked again - so the
-        // question names what (if anything) still has to download. Fix 27 follow-up: the old fixed
+        // question names what (if anything) still has to download. The old fixed
         // wording read as an error when nothing was actually missing.
         var toInstall = _clbApps.CheckedItems.Cast<AppStatus>()
             .Where(s => !_installed.ContainsKey(s.Entry.Id) && !string.Equals(s.Entry.Id, "appupdater", StringComparison.OrdinalIgnoreCase))
@@ -411,13 +411,13 @@ public sealed class MachineManagerForm : Form
                 // may download one after another.
                 _lblStatus.Text = string.Format(Localization.T("MmInstallingOn"), machine);
                 var result = await main.ApplyMachineListNowAsync();
-                if (IsDisposed) return; // The form closed while the download ran - touching the controls now throws (P0-2).
+                if (IsDisposed) return; // The form closed while the download ran - touching the controls now throws.
                 _lblStatus.Text = $"{machine}: {result}";
                 UiGuard.Box(this, result, Localization.T("MmHeading"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             else
             {
-                // The "install on that machine now" request (AU-017): one request file the
+                // The "install on that machine now" request: one request file the
                 // machine's agent picks up.
                 try
                 {
@@ -435,7 +435,7 @@ public sealed class MachineManagerForm : Form
         finally
         {
             // Always runs - otherwise the buttons stay disabled on an otherwise-quiet screen if
-            // anything here ever throws (UX2 audit).
+            // anything here ever throws.
             if (!IsDisposed) { UseWaitCursor = false; _btnInstall.Enabled = _btnSave.Enabled = true; }
         }
     }
