@@ -186,13 +186,13 @@ public static class NewAppScanner
             StringComparer.OrdinalIgnoreCase);
 
         // Parent folders of live-install overrides are not apps of their own.
-        var liveSourceFolderNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var liveSourceDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string overridePath in LocalInstallService.LoadOverrides().Values)
         {
             string? parent = Path.GetDirectoryName(overridePath);
             if (!string.IsNullOrEmpty(parent))
             {
-                liveSourceFolderNames.Add(Path.GetFullPath(parent).TrimEnd('\\'));
+                liveSourceDirs.Add(Path.GetFullPath(parent).TrimEnd('\\'));
             }
         }
 
@@ -247,7 +247,7 @@ public static class NewAppScanner
                 if (trackedDirs.Contains(dir.TrimEnd('\\'))
                     || trackedIds.Contains(SlugifyId(folderName, null))
                     || trackedFolderNames.Contains(folderName)
-                    || liveSourceFolderNames.Contains(Path.GetFullPath(dir).TrimEnd('\\')))
+                    || liveSourceDirs.Contains(Path.GetFullPath(dir).TrimEnd('\\')))
                 {
                     continue;
                 }
