@@ -220,7 +220,7 @@ public static class ShortcutService
             }
 
             // A missing exe or an unavailable shell object fails the same way everywhere: stop the search.
-            bool clash = why is not null && (why.StartsWith("exe ", StringComparison.Ordinal) || why is "WScript.Shell unavailable" or "could not create WScript.Shell");
+            bool clash = why is not null && (why.StartsWith("exe ", StringComparison.Ordinal) || why is ShellLink.NoShell or ShellLink.NoShellInstance);
             if (clash)
             {
                 error = why;
@@ -813,7 +813,7 @@ public static class ShortcutService
                 {
                     // When the shell object cannot be created, every later open fails the same
                     // way, so the scan stops.
-                    if (why is "WScript.Shell unavailable" or "could not create WScript.Shell") return;
+                    if (why is ShellLink.NoShell or ShellLink.NoShellInstance) return;
                     continue;
                 }
                 if (!string.Equals(OpenCheckService.EffectiveTarget(link.Get("TargetPath"), link.Get("Arguments")), liveExePath, StringComparison.OrdinalIgnoreCase)) continue;
