@@ -220,8 +220,8 @@ public static class ShortcutService
             }
 
             // A missing exe or an unavailable shell object fails the same way everywhere: stop the search.
-            bool clash = why is not null && (why.StartsWith("exe ", StringComparison.Ordinal) || why is ShellLink.NoShell or ShellLink.NoShellInstance);
-            if (clash)
+            bool failsEverywhere = why is not null && (why.StartsWith("exe ", StringComparison.Ordinal) || why is ShellLink.NoShell or ShellLink.NoShellInstance);
+            if (failsEverywhere)
             {
                 error = why;
                 return null;
