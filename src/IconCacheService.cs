@@ -123,9 +123,9 @@ public static class IconCacheService
                 string oldIcon = null;
                 try
                 {
-                    using var l = host.Open(link, out var werr);
-                    if (l == null) { unread = true; issues.Add(Path.GetFileName(link) + ": " + werr); continue; }
-                    var loc = l.Get("IconLocation") ?? "";
+                    using var shortcut = host.Open(link, out var openError);
+                    if (shortcut == null) { unread = true; issues.Add(Path.GetFileName(link) + ": " + openError); continue; }
+                    var loc = shortcut.Get("IconLocation") ?? "";
                     // The last comma separates the index, since the path itself may contain
                     // commas. "…\app-0123456789ab.ico,0" gives that path and "0", and a location
                     // with no comma gets index "0".
@@ -147,8 +147,8 @@ public static class IconCacheService
                     }
                     if (!File.Exists(newIcon)) { need.Add(oldIcon); continue; } // already gone - nothing to lose
 
-                    l.Set("IconLocation", newIcon + "," + index);
-                    l.Save();
+                    shortcut.Set("IconLocation", newIcon + "," + index);
+                    shortcut.Save();
                     repointed++;
                 }
                 catch (Exception ex)
