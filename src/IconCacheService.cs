@@ -169,11 +169,11 @@ public static class IconCacheService
                 catch (Exception ex) { issues.Add(Path.GetFileName(old) + ": " + ex.Message); }
             }
         // The emptied folders go as well, up to %ProgramData% itself.
-        var own = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)).TrimEnd('\\');
+        var programData = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)).TrimEnd('\\');
         // Walks upward and stops at the first folder that is missing or still holds anything, and
         // never deletes %ProgramData% itself.
         for (var d = Path.GetFullPath(legacyDir).TrimEnd('\\');
-             !string.IsNullOrEmpty(d) && !string.Equals(d, own, StringComparison.OrdinalIgnoreCase);
+             !string.IsNullOrEmpty(d) && !string.Equals(d, programData, StringComparison.OrdinalIgnoreCase);
              d = Path.GetDirectoryName(d))
         {
             try
