@@ -2,17 +2,17 @@ using System.Reflection;
 
 namespace AppUpdater.Tests;
 
-/// <summary>Plain slips that show on screen, on the NAS or in a run, each through the window or
+/// <summary>Jobs that show on screen, on the NAS or in a run, each through the window or
 /// flag that has it. They set the NAS setting, the releases root override and the language, so they
 /// share the collection that runs alone.</summary>
 [Collection("FeedTests")]
-public sealed class SlipTests : IDisposable
+public sealed class WindowAndFlagTests : IDisposable
 {
-    readonly string _dir = TestHome.NewFolder("slips");
+    readonly string _dir = TestHome.NewFolder("window-jobs");
     readonly string _nas;
     readonly string? _nasSetting = Environment.GetEnvironmentVariable("APPUPDATER_NAS_RELEASES_ROOT");
 
-    public SlipTests()
+    public WindowAndFlagTests()
     {
         // No WinForms context: the test thread runs no message loop for the handlers' continuations.
         WindowsFormsSynchronizationContext.AutoInstall = false;
